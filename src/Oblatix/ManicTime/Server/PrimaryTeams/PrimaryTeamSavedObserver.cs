@@ -1,0 +1,43 @@
+using System.Reactive.Linq;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Teams;
+
+namespace Oblatix.ManicTime.Server.PrimaryTeams;
+
+public class PrimaryTeamSavedObserver
+{
+    private readonly IObservable<TeamSaved> _teamSavedObservable;
+    private readonly PrimaryTeamUpdaterScheduler _primaryTeamUpdaterScheduler;
+    private IDisposable? _subscription;
+
+    public PrimaryTeamSavedObserver(IObservable<TeamSaved> teamSavedObservable, PrimaryTeamUpdaterScheduler primaryTeamUpdaterScheduler)
+    {
+        _teamSavedObservable = teamSavedObservable;
+        _primaryTeamUpdaterScheduler = primaryTeamUpdaterScheduler;
+    }
+
+    /// <summary>
+    /// Calling Start twice keeps the existing subscription.
+    /// </summary>
+    public void Start()
+    {
+        if (_subscription != null)
+        {
+            return;
+        }
+
+        // Work is moved off the publisher's thread; every save requests a run one second later.
+        _subscription = _teamSavedObservable
+            .ObserveOn(Schedulers.TaskPool)
+            .Subscribe(_ =>
+            {
+                _primaryTeamUpdaterScheduler.Schedule(TimeSpan.FromSeconds(1));
+            });
+    }
+
+    public void Stop()
+    {
+        _subscription?.Dispose();
+        _subscription = null;
+    }
+}

@@ -1,0 +1,33 @@
+using Oblatix.ManicTime.Shared.StartupServices;
+
+namespace Oblatix.ManicTime.Server.PrimaryTeams;
+
+public class PrimaryTeamsStartupService : IStartupService
+{
+    private readonly PrimaryTeamUpdaterScheduler _primaryTeamUpdaterScheduler;
+    private readonly PrimaryTeamSavedObserver _primaryTeamSavedObserver;
+
+    public PrimaryTeamsStartupService(PrimaryTeamUpdaterScheduler primaryTeamUpdaterScheduler, PrimaryTeamSavedObserver primaryTeamSavedObserver)
+    {
+        _primaryTeamUpdaterScheduler = primaryTeamUpdaterScheduler;
+        _primaryTeamSavedObserver = primaryTeamSavedObserver;
+    }
+
+    public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
+    {
+        // Schedule first run
+        _primaryTeamUpdaterScheduler.Schedule(TimeSpan.FromSeconds(10));
+
+        _primaryTeamSavedObserver.Start();
+
+        return Task.FromResult(StartupServiceStartResult.Success);
+    }
+
+    public async Task StopAsync(CancellationToken cancellationToken)
+    {
+        // The observer stops first so no new runs are scheduled while the scheduler shuts down.
+        _primaryTeamSavedObserver.Stop();
+
+        await _primaryTeamUpdaterScheduler.StopAsync();
+    }
+}

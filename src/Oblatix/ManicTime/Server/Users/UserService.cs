@@ -1,0 +1,451 @@
+using Autofac;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Licensing;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Tenants;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.SharedReports;
+using Oblatix.ManicTime.Server.Timesheets.EmailReports;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Licensing;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+	#region Constructor and properties
+
+	private readonly IUserDatabase _userDatabase;
+	private readonly ServerRoleDatabase _serverRoleDatabase;
+	private readonly TeamDatabase _teamDatabase;
+	private readonly LeaveService _leaveService;
+	private readonly LeaveTypeDatabase _leaveTypeDatabase;
+	private readonly IWindowsUserFinder _windowsUserFinder;
+	private readonly ITimelineService _timelineService;
+	private readonly PasswordHasher _passwordHasher;
+	private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
+	private readonly GlobalAppSettings _globalAppSettings;
+	private readonly ILogger<UserService> _logger;
+	private readonly TokenGenerator _tokenGenerator;
+	private readonly IUserContextScopeFactory _userContextScopeFactory;
+	private readonly IMultitenancySettings _multitenancySettings;
+	private readonly NotificationService _notificationService;
+	private readonly TagCombinationListDatabase _tagCombinationListDatabase;
+	private readonly AnnualLeaveDatabase _annualLeaveDatabase;
+	private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory;
+	private readonly TimeProvider _timeProvider;
+	private readonly LicenseProvider2 _licenseReader;
+
+	/// <summary>
+	/// This service always allows users to be edited.
+	/// </summary>
+	public bool CanEditUsers => true;
+
+	public UserService(
+			IUserDatabase userDatabase,
+			ServerRoleDatabase serverRoleDatabase,
+			TeamDatabase teamDatabase,
+			LeaveService leaveService,
+			LeaveTypeDatabase leaveTypeDatabase,
+			IWindowsUserFinder windowsUserFinder,
+			ITimelineService timelineService,
+			PasswordHasher passwordHasher,
+			ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
+			GlobalAppSettings globalAppSettings,
+			ILogger<UserService> logger,
+			TokenGenerator tokenGenerator,
+			IUserContextScopeFactory userContextScopeFactory,
+			IMultitenancySettings multitenancySettings,
+			NotificationService notificationService,
+			IServiceProvider serviceProvider,
+			TagCombinationListDatabase tagCombinationListDatabase,
+			AnnualLeaveDatabase annualLeaveDatabase,
+			AssignmentUpdaterFactory assignmentUpdaterFactory,
+			TimeProvider timeProvider
+		)
+	{
+		_userDatabase = userDatabase;
+		_serverRoleDatabase = serverRoleDatabase;
+		_teamDatabase = teamDatabase;
+		_leaveService = leaveService;
+		_leaveTypeDatabase = leaveTypeDatabase;
+		_windowsUserFinder = windowsUserFinder;
+		_timelineService = timelineService;
+		_passwordHasher = passwordHasher;
+		_screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+		_globalAppSettings = globalAppSettings;
+		_logger = logger;
+		_tokenGenerator = tokenGenerator;
+		_userContextScopeFactory = userContextScopeFactory;
+		_multitenancySettings = multitenancySettings;
+		_notificationService = notificationService;
+		_tagCombinationListDatabase = tagCombinationListDatabase;
+		_annualLeaveDatabase = annualLeaveDatabase;
+		_assignmentUpdaterFactory = assignmentUpdaterFactory;
+		_timeProvider = timeProvider;
+		// The license provider is resolved from the container rather than taken as a constructor
+		// parameter.
+		_licenseReader = serviceProvider.GetRequiredService<LicenseProvider2>();
+	}
+
+	#endregion
+
+
+	#region Methods
+
+	public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+	{
+		var user = await _userDatabase.GetAsync(userId, cancellationToken);
+		var userName = user?.Username;
+		var userEmail = user?.Email;
+		var user2 = user as IUserSource;
+		// A missing user throws here, before anything is deleted.
+		var userRoleName = user == null ? throw new InvalidOperationException($"Impossible to delete, non-existent user with ID {userId}.") : user.Role;
+		await _userDatabase.DeleteAsync(user2, userRoleName, cancellationToken);
+		if (userEmail != user.Email)
+		{
+			await _notificationService.SendNotificationToGroupMembersAsync([user], TenantNotifications.UserUpdateCollectionNotification, cancellationToken);
+		}
+	}
+
+	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+	{
+		await _userDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+	}
+
+	[SupportedOSPlatform("windows")]
+	public async Task UpdateUserDetailsFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
+	{
+		var list = users.ToList();
+		List<IUserSource> list2 = [];
+		_logger.LogInformation("Found {UserCount} users", list.Count);
+		foreach (var item in list)
+		{
+			if (item.AccessMethod == AccountType.Windows)
+			{
+				// The directory is searched by bare login, e.g. "CORP\jdoe" becomes "jdoe".
+				IUserSource? userSource = _windowsUserFinder.FindDomainUserLogin(RemoveDomainName(item.Username));
+				if (userSource != null)
+				{
+					var emailAddress = userSource?.Email;
+					// An update is queued only when the directory has an email, the server user
+					// also has one, and the two differ ignoring case. The queued source keeps the
+					// server user's existing email.
+					if (!string.IsNullOrWhiteSpace(emailAddress) && !string.Equals(item.Email, emailAddress, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(item.Email))
+					{
+						list2.Add(new UserSource(userSource!.Username, userSource.FirstName, userSource.LastName, item.Email, item.Role, userSource.Company, userSource.Department, userSource.BusinessUnit, userSource.Notes));
+					}
+					// A Windows account found in the directory is never also checked as LDAP. It
+					// falls through to the LDAP branch only when the directory lookup finds
+					// nothing.
+					continue;
+				}
+			}
+			if (item.AccessMethod == AccountType.Ldap)
+			{
+				var email = _windowsUserFinder.FindWindowsUserByLdapAccount(item.Email);
+				// An entry is queued only when the directory username differs from the stored one
+				// ignoring case, that is, when a rename is needed.
+				if (email != null && !string.Equals(item.Username, email.Username, StringComparison.OrdinalIgnoreCase))
+				{
+					list2.Add(new UserSource(email.Username, email.FirstName, email.LastName, item.Email, item.Role, email.Company, email.Department, email.BusinessUnit, email.Notes));
+				}
+			}
+		}
+		foreach (var item2 in list2)
+		{
+			// With a limited seat count (any value below int.MaxValue), a rename is applied only
+			// when the target username is inactive or does not exist. Unlimited licenses skip this
+			// check.
+			if (_licenseReader.License.ConcurrentSeats < int.MaxValue && !(await _userDatabase.IsUserInactiveOrNonExistentAsync(item2.Username, item2.Role, item2.AccessType, cancellationToken)))
+			{
+				_logger.LogInformation("User '{Username}' will not be updated by Windows AD sync. Renaming user is not supported when there is a limited number of Concurrent Seats.", item2.Username);
+			}
+			else if (await _userDatabase.IsUsernameOccupiedByLockedBuiltinUserAsync(item2.Username, cancellationToken))
+			{
+				_logger.LogInformation("User '{Username}' will not be updated by Windows AD sync. There is a locked user with the same username.", item2.Username);
+			}
+			else
+			{
+				var userData = await _userDatabase.GetAsync(item2.Email, AccountType.Builtin, cancellationToken);
+				// The write is skipped when the builtin account found by email already matches
+				// every synced field, so unchanged users cause no database write and no log entry.
+				var flag = userData is User user && user.Role == item2.Role && user.FirstName == item2.FirstName && user.LastName == item2.LastName && user.Username == item2.Username && user.Department == item2.Department && user.Notes == item2.Notes && user.BusinessUnit == item2.BusinessUnit && user.Company == item2.Company;
+				if (!flag)
+				{
+					userData = User.FromUserDatabaseData(userData!) with
+					{
+						Role = item2.Role,
+						FirstName = item2.FirstName,
+						LastName = item2.LastName,
+						Username = item2.Username,
+						Department = item2.Department,
+						Notes = item2.Notes,
+						BusinessUnit = item2.BusinessUnit,
+						Company = item2.Company
+					};
+					await _userDatabase.WriteUserAsync(userData, cancellationToken);
+					_logger.LogInformation("User '{Username}' updated", item2.Username);
+				}
+			}
+		}
+		static string RemoveDomainName(string domainUsername)
+		{
+			// Only the first backslash splits the name: "A\B\c" yields "B\c", and a name without a
+			// backslash is returned unchanged.
+			var num = domainUsername.IndexOf('\\');
+			if (num == -1)
+			{
+				return domainUsername;
+			}
+			return domainUsername[(num + 1)..];
+		}
+	}
+
+	[SupportedOSPlatform("windows")]
+	public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
+	{
+		var allServerRoles = await _serverRoleDatabase.GetAllAsync(cancellationToken);
+		var userRoleService = new UserRoleService(allServerRoles);
+		// This case-insensitive set of every existing username is used to tell whether a secondary
+		// account's name is already taken.
+		var hashSet = new HashSet<string>((await _userDatabase.GetAllAsync(cancellationToken: cancellationToken)).AsEnumerable().Select((ServerUser u) => u.Username), StringComparer.OrdinalIgnoreCase);
+		List<UserSource> list = [];
+		_logger.LogInformation("Renaming Windows users with multiple accounts...");
+		// Windows accounts whose emails match ignoring case are treated as one person holding
+		// several accounts.
+		foreach (var group in (await _userDatabase.GetAllAsync(AccountType.Windows, cancellationToken)).GroupBy((ServerUser u) => u.Email, StringComparer.OrdinalIgnoreCase))
+		{
+			var userSource = group.FirstOrDefault(userRoleService.IsAdmin)?.MakeUserSource();
+			var userSource2 = group.FirstOrDefault(userRoleService.IsPowerUser)?.MakeUserSource();
+			var userSource3 = group.FirstOrDefault()?.MakeUserSource();
+			// The primary account is chosen in this order: the first admin, then the first power
+			// user, then the first account in the group.
+			var userSource4 = userSource ?? userSource2 ?? userSource3;
+			bool flag;
+			if (userSource4 != null)
+			{
+				// With unlimited seats the primary account is always kept. Otherwise it is kept
+				// only if it is inactive or does not exist.
+				if (_licenseReader.License.ConcurrentSeats == int.MaxValue)
+				{
+					hashSet.Add(userSource4.Username);
+					flag = true;
+				}
+				else
+				{
+					flag = await _userDatabase.IsUserInactiveOrNonExistentAsync(userSource4.Username, userSource4.Role, userSource4.AccessType, cancellationToken);
+				}
+			}
+			else
+			{
+				flag = false;
+			}
+			if (flag)
+			{
+				list.Add(userSource4);
+				_logger.LogInformation("   primary account: {Username}", userSource4!.Username);
+				bool flag2;
+				foreach (var item in group)
+				{
+					if (!(item.Username != userSource4.Username))
+					{
+						continue;
+					}
+					var source = item.MakeUserSource();
+					// An admin account that matches the group's first account by both email and
+					// username is skipped. An admin with the same email but a different username
+					// is kept.
+					if (!userRoleService.IsAdmin(item) || !(userSource3?.Email == item.Email) || !(userSource3.Username == source.Username))
+					{
+						if (!userRoleService.IsAdmin(item) || !(userSource3?.Email == item.Email) || !(userSource3.Username != source.Username))
+						{
+							// Other accounts are kept when they are the group's first account or
+							// their username is not yet in use. In every other case the database
+							// check decides.
+							if ((userSource3?.Email == item.Email && userSource3.Username == source.Username) || (hashSet != null && !hashSet.Contains(source.Username)))
+							{
+								hashSet.Add(userSource4.Username);
+								flag2 = true;
+							}
+							else
+							{
+								flag2 = await _userDatabase.IsUserInactiveOrNonExistentAsync(source.Username, source.Email, AccountType.Windows, cancellationToken);
+							}
+						}
+						else
+						{
+							flag2 = true;
+						}
+					}
+					else
+					{
+						flag2 = false;
+					}
+					if (flag2)
+					{
+						list.Add(source);
+						_logger.LogInformation("   secondary account: {Username}", source.Username);
+					}
+					else
+					{
+						_logger.LogWarning("   skipped secondary account (username is taken): {Username}", source.Username);
+					}
+				}
+			}
+			else
+			{
+				_logger.LogError("   no accounts for {Email}", group.Key);
+			}
+		}
+		// Nothing is written when no group produced an account to keep.
+		if (list.Count > 0)
+		{
+			_logger.LogInformation("Updating the users with multiple accounts to the new usernames...");
+			// Windows entries are renamed first. LDAP entries are then reloaded by username and
+			// renamed from the current database data.
+			foreach (var item2 in list.Where((UserSource u) => u.AccessType == AccountType.Windows))
+			{
+				await RenameUserAsync(item2, item2.Email, cancellationToken);
+			}
+			foreach (var item3 in list.Where((UserSource u) => u.AccessType == AccountType.Ldap))
+			{
+				if (await _userDatabase.GetAsync(item3.Username, AccountType.Ldap, cancellationToken) is UserDatabaseData user)
+				{
+					await RenameUserAsync(user, item3.Email, cancellationToken);
+				}
+			}
+		}
+		_logger.LogInformation("Completed the renames.");
+	}
+
+	private async Task RenameUserAsync(IUserSource user, string originalEmail, CancellationToken cancellationToken)
+	{
+		// The email is reset to the given original, so a rename changes the other fields but keeps
+		// the address.
+		var userData = User.FromUserDatabaseData(user);
+		userData = userData with
+		{
+			Email = originalEmail
+		};
+		var newUser = ServerUser.FromUserDatabaseData(await _userDatabase.WriteUserAsync(userData, cancellationToken));
+		// Group members are notified with the record as stored by the database, not with the
+		// input.
+		await _notificationService.SendNotificationToGroupMembersAsync([newUser], TenantNotifications.UserUpdateCollectionNotification, cancellationToken);
+	}
+
+	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+	{
+		// Sources are processed one at a time, each under the per-username lock, and the results
+		// keep the input order.
+		var source = userSources.ToArray();
+		List<ServerUser> list = [];
+		foreach (var item in source)
+		{
+			list.Add(await GetAsync(item, cancellationToken));
+		}
+		return [.. list];
+	}
+
+	public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+	{
+		var userData = await GetAsync(userSource, cancellationToken);
+		if (userData == null)
+		{
+			return GetOrCreateUserResult.Failure(UserOperationResult.UserDoesntExist, $"Cannot create user with username '{userSource.Username}' and auth type '{userSource.AccessType}'.");
+		}
+		return GetOrCreateUserResult.Success(userData);
+	}
+
+	private readonly AsyncLockWithKey _getOrCreateUserLock = new(autoCompleteScheduledCountCall: true);
+
+	/// <summary>
+	/// Get-or-create is serialised per username, so two concurrent requests for the same new user
+	/// cannot both create it. A null username locks on the empty-string key, so all such calls
+	/// share one lock.
+	/// </summary>
+	public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+	{
+		using IDisposable disposable = await _getOrCreateUserLock.LockAsync(userSource.Username ?? string.Empty, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		// The database call is expected to create the user when it is missing, so a null result is
+		// treated as a broken invariant and throws instead of being returned.
+		return await _userDatabase.GetAndCreateIfNotExist(userSource, cancellationToken) ?? throw new InvalidOperationException("User database returned null even though it should've created a user.");
+	}
+
+	public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+	{
+		var user = ServerUser.FromUserDatabaseData(await _userDatabase.WriteUserAsync(manicTimeUser, cancellationToken));
+		if (ServerConstants.DefaultTimesheetAutosubmitIsEnabled)
+		{
+			await _timelineService.EnsureTimesheetAutosubmitIsEnabledAsync(user.Id);
+		}
+		// Default leave types, tag combinations and annual leave are seeded only in standalone
+		// mode, and never for the builtin user.
+		if (_multitenancySettings.MultitenancyMode == TenantMode.Standalone && user.UserId != Builtin.UserId)
+		{
+			// The team with the lowest id is chosen so the pick is stable. When the user has no
+			// team, a null TeamId is passed.
+			var team = (await _teamDatabase.GetAllAsync(user.Id, cancellationToken)).OrderBy(static (Team t) => t.Id).FirstOrDefault();
+			var builder = new ContainerBuilder();
+			builder.RegisterInstance(manicTimeUser);
+			// The child scope registers the source user, so services resolved inside it act for
+			// this user. The scope is disposed when the method ends.
+			using var userContextScope = _userContextScopeFactory.CreateChildScope(builder, user);
+			userContextScope.ScopeUser.UpdateTimeZoneToServer(DateTimeOffset.Now);
+			await _leaveTypeDatabase.CopyDefaultLeaveTypes(new CopyLeaveTypesRequest(TeamId: team?.Id, AssignLeaveTypesToAllUsers:  true), cancellationToken);
+			var userApplicationData = await _userDatabase.GetUserApplicationDataAsync(new UserResourcesRequest(user.Id), cancellationToken);
+			await _tagCombinationListDatabase.WriteAsync(new TagCombinationListDatabaseWriteRequest(userApplicationData.Value.TagCombinationList), cancellationToken);
+			// Every tag combination written for the new user is approved at once.
+			await _tagCombinationListDatabase.ApproveAllCombinations(cancellationToken);
+			var values = (await userContextScope.UserContext.ServiceProvider.GetRequiredService<IAnnualLeaveFactory>().GetAsync()).Values;
+			await _annualLeaveDatabase.SaveForAllUsersAsync(user.Id, values, cancellationToken);
+		}
+		return user;
+	}
+
+	public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+	{
+		var serverUser = ServerUser.FromUserDatabaseData(await _userDatabase.UnlockUserAsync(user, cancellationToken));
+		await _notificationService.SendNotificationToGroupMembersAsync([serverUser], TenantNotifications.UserUpdateCollectionNotification, cancellationToken);
+		return serverUser;
+	}
+
+	public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+	{
+		var serverUser = ServerUser.FromUserDatabaseData(await _userDatabase.LockUserAsync(user, cancellationToken));
+		// When a manager is locked, assignment rules are rewritten with empty lists across the
+		// whole history up to now. The manually applied rule-set ids are passed along with them.
+		using (var userContextScope = _userContextScopeFactory.CreateChildScope(serverUser))
+		{
+			if (userContextScope.ScopeUser.IsManager)
+			{
+				var assignmentUpdater = _assignmentUpdaterFactory.Create(userContextScope.ServiceProvider);
+				var manuallyAppliedRuleSetIds = await assignmentUpdater.GetManuallyAppliedRuleSetIds(userContextScope.UserId, DateTimeOffset.MinValue, _timeProvider.GetUtcNow(), cancellationToken);
+				await assignmentUpdater.UpdateAssignmentRulesAsync(userContextScope.UserId, [], manuallyAppliedRuleSetIds, [], cancellationToken);
+			}
+		}
+		return serverUser;
+	}
+
+	public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId,
+		CancellationToken cancellationToken = default)
+	{
+		return ServerUser.FromUserDatabaseData(
+			(UserDatabaseData)await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken));
+	}
+	#endregion
+}
