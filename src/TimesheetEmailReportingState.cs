@@ -12,14 +12,14 @@ internal static class CryptoKeyInitializer
         string s = LocalizedText.ywn(35055);
         // Each char is cast straight to a byte, so only the low 8 bits of each character are used.
         TripleDesCipher.SetKey(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(s, c => (byte)c)));
-        AssemblyLoader.yua(System.Convert.FromBase64String(LocalizedText.ywn(35016)));
+        AssemblyLoader.Initialize(System.Convert.FromBase64String(LocalizedText.ywn(35016)));
     }
 
     internal static void ApplyIv()
     {
         string s = LocalizedText.ywn(34869);
         TripleDesCipher.SetIv(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(s, c => (byte)c)));
-        AssemblyLoader.yub(System.Convert.FromBase64String(LocalizedText.ywn(34878)));
+        AssemblyLoader.InitializeLegacyKeysJsRandomSeed(System.Convert.FromBase64String(LocalizedText.ywn(34878)));
     }
 }
 

@@ -143,6 +143,7 @@ namespace Server.Shell
 
                 var autofacConfigurator = AutofacConfiguratorFactory.Create(_appSettings, startupArguments);
                 _serviceProvider = autofacConfigurator.Configure();
+                _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
 
@@ -162,6 +163,16 @@ namespace Server.Shell
                 if (minActivityDate is not null)
                     ApplicationLog.WriteInfo("Minimum activity date: {0}", minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
+        }
+
+        /// <summary>
+        /// Starts as the Windows service does, with the process's arguments; a token cancelled
+        /// before the start keeps the host from being built.
+        /// </summary>
+        public string? Start(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return Initialize<Startup>(ServerStartupArguments.Parse(Environment.GetCommandLineArgs()[1..]), [], start: true);
         }
 
         public void Shutdown()

@@ -1,0 +1,35 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace Oblatix.ManicTime.Shared.Profiling;
+
+/// <summary>
+/// Measures named tasks; ProfilerController reports them.
+/// </summary>
+public static class Profiler
+{
+    internal static readonly ConcurrentQueue<(string Name, TimeSpan Duration)> Completed = new();
+
+    public static IDisposable NewTask(string name) => new ProfilerTask(name);
+
+    private sealed class ProfilerTask(string name) : IDisposable
+    {
+        private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
+
+        public void Dispose() => Completed.Enqueue((name, _stopwatch.Elapsed));
+    }
+}
+
+public static class ProfilerController
+{
+    /// <summary>
+    /// Writes the application's running time and every measured task to the application log.
+    /// </summary>
+    public static void Stop(Func<TimeSpan> getAppTime)
+    {
+        ApplicationLog.WriteInfo("Application time: " + getAppTime());
+        while (Profiler.Completed.TryDequeue(out var task))
+            ApplicationLog.WriteInfo($"Task {task.Name}: {task.Duration}");
+    }
+}
