@@ -20,12 +20,6 @@ public class TimelineLockService
 
     private sealed class Releaser(SemaphoreSlim semaphore) : IDisposable
     {
-        private int _released;
-
-        public void Dispose()
-        {
-            if (Interlocked.Exchange(ref _released, 1) == 0)
-                semaphore.Release();
-        }
+        public void Dispose() => semaphore.Release();
     }
 }
