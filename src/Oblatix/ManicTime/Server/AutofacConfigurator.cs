@@ -1,16 +1,31 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Teams;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Server.Web.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Plugins;
 using Oblatix.ManicTime.Shared.Screenshots;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -59,6 +74,40 @@ public class AutofacConfigurator
         builder.RegisterType<AuthorizationTokenAccessor>().AsSelf().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
         builder.RegisterType<LegacyDataProtectionXmlRepository>().SingleInstance();
         builder.RegisterType<WebHost>().As<IWebHost>().SingleInstance();
+
+        // Users.
+        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().ExternallyOwned();
+        builder.RegisterInstance(TimeProvider.System);
+        builder.RegisterType<UserAccessor>().AsSelf().As<IUserAccessor>().InstancePerLifetimeScope();
+        builder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<VisibleUsersChecker>();
+        builder.RegisterType<TeamMembersChecker>();
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<TokenGenerator>().SingleInstance();
+        builder.RegisterType<Permissions>().SingleInstance();
+        builder.RegisterType<SystemSettingsCache>().SingleInstance();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+        builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
+        builder.RegisterType<NotificationService>().SingleInstance();
+        builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+        builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        builder.RegisterActiveDirectory();
+        // Until the licence issue lands: the interim LicenseProvider2 (src/LicenseProvider2.Interim.cs).
+        builder.RegisterType<LicenseProvider2>().SingleInstance();
+        builder.RegisterBuildCallback(scope =>
+        {
+            Permissions.Shared = scope.Resolve<Permissions>();
+            SystemSettingsCache.Current = scope.Resolve<SystemSettingsCache>();
+        });
 
         container = builder.Build();
         return new AutofacServiceProvider(container);

@@ -1,9 +1,6 @@
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using Oblatix.ManicTime.Server.AD;
-using Oblatix.ManicTime.Server.DataAccess;
-using Oblatix.ManicTime.Shared.Globalization;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;

@@ -8,85 +8,11 @@ using Oblatix.ManicTime.Server.LegacyAuth;
 using Oblatix.ManicTime.Server.Timesheets.EmailReports;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.Cryptography.KeyDerivation;
-using Microsoft.Data.SqlClient;
 
 namespace Oblatix.ManicTime.Server.Users;
 
-public class UserService : IUserService
+public partial class UserService : IUserService
 {
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        // Expired reset confirmations are purged before a new one is stored, so stale rows do not
-        // build up.
-        await RemoveAllExpiredPasswordResetsAsync(cancellationToken);
-
-        var command = ResetPasswordStoreCommand.ForgetPassword(manicTimeUser);
-        await using var connection = await Database.Current.OpenNewConnectionAsync();
-        await connection.ExecuteAsync(command);
-
-        var serverUser = await manicTimeUser.ToServerUserAsync();
-        return serverUser;
-    }
-
-    public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        await RemoveAllExpiredPasswordResetsAsync(cancellationToken);
-
-        var command = ResetPasswordStoreCommand.ResetPassword(manicTimeUser);
-        await using var connection = await Database.Current.OpenNewConnectionAsync();
-        await connection.ExecuteAsync(command);
-
-        var serverUser = await manicTimeUser.ToServerUserAsync();
-        return serverUser;
-    }
-
-    /// <summary>
-    /// Unlike the plain reset, this removes every pending reset confirmation for the user before
-    /// storing the new one, and does not purge other users' expired entries.
-    /// </summary>
-    public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser,
-        CancellationToken cancellationToken)
-    {
-        var command = ResetPasswordStoreCommand.ResetPassword(manicTimeUser);
-        await using var connection = await Database.Current.OpenNewConnectionAsync();
-        await RemoveAllUserReferencesAsync(connection.User, cancellationToken);
-        await connection.ExecuteAsync(command);
-
-        var serverUser = await manicTimeUser.ToServerUserAsync();
-        return serverUser;
-    }
-
-    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-    {
-        await Database.Current.OpenNewConnectionAsync(connect =>
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            return connect.ExecuteAsync("UPDATE [User] SET Email = @Email WHERE UserId = @userId",
-                new { userId, email });
-        });
-    }
-
-    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-    {
-        await Database.Current.OpenNewConnectionAsync(connect =>
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            return connect.ExecuteAsync(
-                "DELETE FROM PasswordResetConfirmation WHERE ExpiresAt < SYSDATETIME()", new { });
-        });
-    }
-
-    public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-    {
-        await Database.Current.OpenNewConnectionAsync(connect =>
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            return connect.ExecuteAsync(
-                "UPDATE [User] SET MailError = @mailError, MailErrorAt = SYSDATETIME() WHERE UserId = @userId",
-                new { userId, mailError });
-        });
-    }
-
     [SupportedOSPlatform("windows")]
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
@@ -145,19 +71,6 @@ public class UserService : IUserService
             cancellationToken.ThrowIfCancellationRequested();
             return connect.ExecuteAsync("DELETE FROM UserDateTimeSetting WHERE UserId = @userId",
                 new { userid = userId });
-        });
-    }
-
-    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-    {
-        // LastSyncCount is zeroed in the same batch before the rows are deleted.
-        var sql = @"
-UPDATE Timeline SET LastSyncCount = 0 WHERE UserId = @userId;
-DELETE FROM Timeline WHERE UserId = @userId";
-        await Database.Current.OpenNewConnectionAsync(connect =>
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            return connect.ExecuteAsync(sql, new { userId = userId });
         });
     }
 

@@ -1,23 +1,15 @@
 using Autofac;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Security.Authentication;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Timelines;
-using Oblatix.ManicTime.Server.Users.Authorization;
-using Oblatix.ManicTime.Server.Users.Operations;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Dtos;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
-using Oblatix.ManicTime.Shared.Tasks;
-using Oblatix.ManicTime.Shared.Themeing;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Users.Roles;
 using Oblatix.ManicTime.Shared.Teams;
 using Microsoft.Extensions.Logging;
-using Oblatix.ManicTime.Server.ExceptionHandling;
 namespace Oblatix.ManicTime.Server.Users; 
 
 public partial class UserService : IUserService

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Autofac;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Timesheets.EmailReports;
-using Oblatix.ManicTime.Server.Timesheets.Reports;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;

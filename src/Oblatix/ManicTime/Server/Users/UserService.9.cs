@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Oblatix.ManicTime.Server.Users.Users.Domain;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;

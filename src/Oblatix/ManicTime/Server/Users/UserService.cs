@@ -8,11 +8,9 @@ using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Tenants;
 using Oblatix.ManicTime.Server.Screenshots;
-using Oblatix.ManicTime.Server.SharedReports;
 using Oblatix.ManicTime.Server.Timesheets.EmailReports;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Licensing;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
@@ -120,11 +118,6 @@ public partial class UserService : IUserService
 		{
 			await _notificationService.SendNotificationToGroupMembersAsync([user], TenantNotifications.UserUpdateCollectionNotification, cancellationToken);
 		}
-	}
-
-	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-	{
-		await _userDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
 	}
 
 	[SupportedOSPlatform("windows")]
@@ -348,104 +341,7 @@ public partial class UserService : IUserService
 		await _notificationService.SendNotificationToGroupMembersAsync([newUser], TenantNotifications.UserUpdateCollectionNotification, cancellationToken);
 	}
 
-	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-	{
-		// Sources are processed one at a time, each under the per-username lock, and the results
-		// keep the input order.
-		var source = userSources.ToArray();
-		List<ServerUser> list = [];
-		foreach (var item in source)
-		{
-			list.Add(await GetAsync(item, cancellationToken));
-		}
-		return [.. list];
-	}
-
-	public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-	{
-		var userData = await GetAsync(userSource, cancellationToken);
-		if (userData == null)
-		{
-			return GetOrCreateUserResult.Failure(UserOperationResult.UserDoesntExist, $"Cannot create user with username '{userSource.Username}' and auth type '{userSource.AccessType}'.");
-		}
-		return GetOrCreateUserResult.Success(userData);
-	}
-
 	private readonly AsyncLockWithKey _getOrCreateUserLock = new(autoCompleteScheduledCountCall: true);
 
-	/// <summary>
-	/// Get-or-create is serialised per username, so two concurrent requests for the same new user
-	/// cannot both create it. A null username locks on the empty-string key, so all such calls
-	/// share one lock.
-	/// </summary>
-	public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-	{
-		using IDisposable disposable = await _getOrCreateUserLock.LockAsync(userSource.Username ?? string.Empty, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-		// The database call is expected to create the user when it is missing, so a null result is
-		// treated as a broken invariant and throws instead of being returned.
-		return await _userDatabase.GetAndCreateIfNotExist(userSource, cancellationToken) ?? throw new InvalidOperationException("User database returned null even though it should've created a user.");
-	}
-
-	public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-	{
-		var user = ServerUser.FromUserDatabaseData(await _userDatabase.WriteUserAsync(manicTimeUser, cancellationToken));
-		if (ServerConstants.DefaultTimesheetAutosubmitIsEnabled)
-		{
-			await _timelineService.EnsureTimesheetAutosubmitIsEnabledAsync(user.Id);
-		}
-		// Default leave types, tag combinations and annual leave are seeded only in standalone
-		// mode, and never for the builtin user.
-		if (_multitenancySettings.MultitenancyMode == TenantMode.Standalone && user.UserId != Builtin.UserId)
-		{
-			// The team with the lowest id is chosen so the pick is stable. When the user has no
-			// team, a null TeamId is passed.
-			var team = (await _teamDatabase.GetAllAsync(user.Id, cancellationToken)).OrderBy(static (Team t) => t.Id).FirstOrDefault();
-			var builder = new ContainerBuilder();
-			builder.RegisterInstance(manicTimeUser);
-			// The child scope registers the source user, so services resolved inside it act for
-			// this user. The scope is disposed when the method ends.
-			using var userContextScope = _userContextScopeFactory.CreateChildScope(builder, user);
-			userContextScope.ScopeUser.UpdateTimeZoneToServer(DateTimeOffset.Now);
-			await _leaveTypeDatabase.CopyDefaultLeaveTypes(new CopyLeaveTypesRequest(TeamId: team?.Id, AssignLeaveTypesToAllUsers:  true), cancellationToken);
-			var userApplicationData = await _userDatabase.GetUserApplicationDataAsync(new UserResourcesRequest(user.Id), cancellationToken);
-			await _tagCombinationListDatabase.WriteAsync(new TagCombinationListDatabaseWriteRequest(userApplicationData.Value.TagCombinationList), cancellationToken);
-			// Every tag combination written for the new user is approved at once.
-			await _tagCombinationListDatabase.ApproveAllCombinations(cancellationToken);
-			var values = (await userContextScope.UserContext.ServiceProvider.GetRequiredService<IAnnualLeaveFactory>().GetAsync()).Values;
-			await _annualLeaveDatabase.SaveForAllUsersAsync(user.Id, values, cancellationToken);
-		}
-		return user;
-	}
-
-	public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-	{
-		var serverUser = ServerUser.FromUserDatabaseData(await _userDatabase.UnlockUserAsync(user, cancellationToken));
-		await _notificationService.SendNotificationToGroupMembersAsync([serverUser], TenantNotifications.UserUpdateCollectionNotification, cancellationToken);
-		return serverUser;
-	}
-
-	public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-	{
-		var serverUser = ServerUser.FromUserDatabaseData(await _userDatabase.LockUserAsync(user, cancellationToken));
-		// When a manager is locked, assignment rules are rewritten with empty lists across the
-		// whole history up to now. The manually applied rule-set ids are passed along with them.
-		using (var userContextScope = _userContextScopeFactory.CreateChildScope(serverUser))
-		{
-			if (userContextScope.ScopeUser.IsManager)
-			{
-				var assignmentUpdater = _assignmentUpdaterFactory.Create(userContextScope.ServiceProvider);
-				var manuallyAppliedRuleSetIds = await assignmentUpdater.GetManuallyAppliedRuleSetIds(userContextScope.UserId, DateTimeOffset.MinValue, _timeProvider.GetUtcNow(), cancellationToken);
-				await assignmentUpdater.UpdateAssignmentRulesAsync(userContextScope.UserId, [], manuallyAppliedRuleSetIds, [], cancellationToken);
-			}
-		}
-		return serverUser;
-	}
-
-	public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId,
-		CancellationToken cancellationToken = default)
-	{
-		return ServerUser.FromUserDatabaseData(
-			(UserDatabaseData)await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken));
-	}
 	#endregion
 }

@@ -3,6 +3,7 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.Users.Roles;
 using Oblatix.ManicTime.Shared.Windows;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -97,6 +98,42 @@ public class WindowsUserFinder : IWindowsUserFinder
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Search the domain by login name (without the domain).
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public IUserSource? FindDomainUserLogin(string login)
+    {
+        using var context = new PrincipalContext(ContextType.Domain);
+        return ToUserSource(UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, login));
+    }
+
+    /// <summary>
+    /// Search the domain by email address.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public UserSource? FindWindowsUserByLdapAccount(string? email)
+    {
+        using var context = new PrincipalContext(ContextType.Domain);
+        using var searcher = new PrincipalSearcher(new UserPrincipal(context) { EmailAddress = email });
+        return ToUserSource(searcher.FindOne() as UserPrincipal);
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static UserSource? ToUserSource(UserPrincipal? principal)
+    {
+        if (principal == null)
+            return null;
+        var entry = principal.GetUnderlyingObject() as System.DirectoryServices.DirectoryEntry;
+        string? Property(string name) => entry?.Properties[name]?.Value as string;
+        return new UserSource(principal.SamAccountName, principal.GivenName, principal.Surname, principal.EmailAddress, UserRole.User,
+            Property("company"), Property("department"), Property("division"), Property("info"))
+        {
+            UserKey = principal.Sid?.ToString() ?? "",
+            DisplayName = principal.DisplayName ?? principal.Name
+        };
     }
 
     [SupportedOSPlatform("windows")]

@@ -1,11 +1,13 @@
 using System.Reflection;
 using Autofac;
 using Microsoft.ApplicationInsights.AspNetCore.Extensions;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Ui;
+using Server.Stubs;
 
 namespace Oblatix.ManicTime.Server.Web;
 
@@ -42,7 +44,8 @@ public class Startup
             EnableQuickPulseMetricStream = false
         });
 
-        services.AddAuthentication();
+        services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         services.AddAuthorization();
     }
 

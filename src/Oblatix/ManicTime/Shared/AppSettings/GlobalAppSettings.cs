@@ -125,7 +125,7 @@ public interface IGlobalAppSettingsSnapshot
 /// Changes to one settings scope; they take effect on CommitAsync, and Dispose lets the next
 /// updater in.
 /// </summary>
-public sealed class GlobalAppSettingsUpdater : IDisposable
+public sealed class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
 {
     private readonly GlobalAppSettings _owner;
     private readonly string _scope;
@@ -171,6 +171,27 @@ public sealed class GlobalAppSettingsUpdater : IDisposable
         _disposed = true;
         _owner.ReleaseUpdater();
     }
+}
+
+public interface IGlobalAppSettingsUpdater : IDisposable
+{
+    T Get<T>(string key);
+
+    void Set(string key, object? value);
+
+    IEnumerable<string> GetAllRootKeys();
+
+    void Delete(string rootKey);
+
+    Task CommitAsync(CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// The scopes a user's settings are read from: Global, then the user's own.
+/// </summary>
+public static class SettingsScopes
+{
+    public static SettingsScope[] User(int userId) => [SettingsScope.Global, new SettingsScope("User", userId.ToString())];
 }
 
 /// <summary>

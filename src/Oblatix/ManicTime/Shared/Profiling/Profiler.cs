@@ -13,6 +13,8 @@ public static class Profiler
 
     public static IDisposable NewTask(string name) => new ProfilerTask(name);
 
+    public static IDisposable Task(string name) => NewTask(name);
+
     private sealed class ProfilerTask(string name) : IDisposable
     {
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared;
+
+public class NotFoundException(string message) : Exception(message);
