@@ -70,7 +70,7 @@ public partial class UserService : IUserService
         {
             cancellationToken.ThrowIfCancellationRequested();
             return connect.ExecuteAsync("DELETE FROM UserDateTimeSetting WHERE UserId = @userId",
-                new { userid = userId });
+                new { userId });
         });
     }
 
