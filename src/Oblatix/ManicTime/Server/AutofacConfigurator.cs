@@ -2,13 +2,16 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
@@ -23,9 +26,12 @@ using Oblatix.ManicTime.Shared.Plugins;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
+using System.Reactive.Subjects;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -67,6 +73,7 @@ public class AutofacConfigurator
         // Startup services start in this order, storage first.
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
 
         builder.RegisterType<DocumentDatabase>().SingleInstance();
@@ -100,6 +107,15 @@ public class AutofacConfigurator
         builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
         builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+
+        // Timelines and teams.
+        builder.RegisterType<Subject<TeamSaved>>().AsSelf().As<IObservable<TeamSaved>>().As<IObserver<TeamSaved>>().SingleInstance();
+        builder.RegisterType<ErrorHelper>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterModule<MyTimelinesModule>();
+        builder.RegisterPrimaryTeams();
         builder.RegisterActiveDirectory();
         // Until the licence issue lands: the interim LicenseProvider2 (src/LicenseProvider2.Interim.cs).
         builder.RegisterType<LicenseProvider2>().SingleInstance();

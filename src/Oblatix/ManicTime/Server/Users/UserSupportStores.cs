@@ -112,11 +112,20 @@ namespace Oblatix.ManicTime.Shared.Teams
         public Team RemoveMember(int userId) => this with { Members = Members.Where(m => m.UserId != userId).ToArray() };
     }
 
-    public class TeamDatabase(DocumentDatabase documents)
+    public record TeamSaved(Team Team);
+
+    /// <summary>
+    /// Each saved team is published to the TeamSaved observer after it is stored.
+    /// </summary>
+    public class TeamDatabase(DocumentDatabase documents, IObserver<TeamSaved> teamSaved)
     {
         public Task<Team[]> GetAllAsync(CancellationToken cancellationToken) => documents.GetAllAsync<Team>("teams", cancellationToken);
 
-        public Task SaveAsync(Team team, CancellationToken cancellationToken) => documents.SaveAsync($"teams/{team.Id}", team, cancellationToken);
+        public async Task SaveAsync(Team team, CancellationToken cancellationToken)
+        {
+            await documents.SaveAsync($"teams/{team.Id}", team, cancellationToken).ConfigureAwait(false);
+            teamSaved.OnNext(new TeamSaved(team));
+        }
     }
 }
 
@@ -138,17 +147,21 @@ namespace Oblatix.ManicTime.Shared.Timelines
     {
         Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken);
 
-        Task DeleteTimelineAsync(string timelineKey, string reason, CancellationToken cancellationToken = default);
+        Task<Timeline?> GetTimelineAsync(string timelineKey, CancellationToken cancellationToken);
+
+        Task DeleteTimelineAsync(string timelineKey, string reason, int? deletedByUserId = null, CancellationToken cancellationToken = default);
     }
 
     public class TimelineService(DocumentDatabase documents) : ITimelineService
     {
         public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken) => documents.GetAllAsync<Timeline>("timelines", cancellationToken);
 
-        public async Task DeleteTimelineAsync(string timelineKey, string reason, CancellationToken cancellationToken = default)
+        public Task<Timeline?> GetTimelineAsync(string timelineKey, CancellationToken cancellationToken) => documents.GetAsync<Timeline>($"timelines/{timelineKey}", cancellationToken);
+
+        public async Task DeleteTimelineAsync(string timelineKey, string reason, int? deletedByUserId = null, CancellationToken cancellationToken = default)
         {
             await documents.DeleteAsync($"timelines/{timelineKey}", cancellationToken).ConfigureAwait(false);
-            ApplicationLog.WriteInfo($"Timeline {timelineKey} deleted ({reason}).");
+            ApplicationLog.WriteInfo($"Timeline {timelineKey} deleted ({reason}{(deletedByUserId == null ? "" : $", by user {deletedByUserId}")}).");
         }
     }
 }

@@ -3,14 +3,12 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ServerTagging;
-using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Entities;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
-using Oblatix.ManicTime.Shared.Timelines.Timesheets;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines
 {

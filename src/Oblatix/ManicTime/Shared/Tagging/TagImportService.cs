@@ -1,0 +1,21 @@
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Timelines;
+
+namespace Oblatix.ManicTime.Shared.Tagging;
+
+/// <summary>
+/// Copies one timeline's tags into another. The caller holds the target's update lock, so the target
+/// is read again under it.
+/// </summary>
+public class TagImportService(DocumentDatabase documents)
+{
+    public async Task ImportFromTimelineAsync(Timeline target, Timeline source, TagMode mode, CancellationToken cancellationToken)
+    {
+        var path = $"timelines/{target.TimelineKey}";
+        var stored = await documents.GetAsync<Timeline>(path, cancellationToken).ConfigureAwait(false)
+                     ?? throw new NotFoundException($"Timeline {target.TimelineKey} not found!");
+        // Create (the only mode): every source tag joins the target under a new id.
+        stored.Tags.AddRange(source.Tags.Select(t => t with { Id = Guid.NewGuid() }));
+        await documents.SaveAsync(path, stored, cancellationToken).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Timelines.Entities;
+
+public record Tag(Guid Id, string Name);
