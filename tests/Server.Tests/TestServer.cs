@@ -69,6 +69,17 @@ public sealed class TestServer : IDisposable
         return url;
     }
 
+    /// <summary>
+    /// A request to the host, signed in through the Basic sign-in as the named user, if any.
+    /// </summary>
+    public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? username, HttpContent? content = null)
+    {
+        var request = new HttpRequestMessage(method, path) { Content = content };
+        if (username != null)
+            request.Headers.Authorization = new("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(username + ":")));
+        return Http.SendAsync(request);
+    }
+
     public string ReadLog() => File.ReadAllText(Log.FilePath);
 
     public void Dispose()

@@ -51,6 +51,18 @@ public class Startup
 
     public void Configure(IApplicationBuilder app)
     {
+        // An operation that the signed-in user's token does not allow is refused with 403.
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                await next();
+            }
+            catch (UnauthorizedAccessException) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+            }
+        });
         app.UseRouting();
         app.UseAuthentication();
         app.UseUi();
