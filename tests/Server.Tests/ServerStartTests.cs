@@ -3,15 +3,33 @@ using System.Text;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
+using Oblatix.ManicTime.Shared.Ui;
 using Server.Shell;
 using Xunit;
 
 namespace Server.Tests;
+
+/// <summary>
+/// A UI request endpoint: it answers with the signed-in user's name, empty when anonymous.
+/// </summary>
+[Route("ui-requests")]
+public class UiRequestsController : Controller
+{
+    [HttpPost("{requestName}")]
+    public string Post(string requestName) => User.Identity?.Name ?? "";
+}
+
+[UiRequest(UiRequestAccess.Authenticated)]
+public class SecretRequest;
+
+[UiRequest(UiRequestAccess.None)]
+public class OpenRequest;
 
 public class ServerStartTests
 {
@@ -103,6 +121,18 @@ public class ServerStartTests
         Assert.Contains(lines, l => ((string)JObject.Parse(l)["Data"]!).EndsWith("started."));
         Assert.Contains(lines, l => ((string)JObject.Parse(l)["Data"]!).EndsWith("stopped."));
         Assert.True(File.Exists(Path.Combine(server.Folder, "Data", "Server.db")));
+    }
+
+    [Fact]
+    public async Task Ui_requests_of_a_type_that_requires_access_are_authenticated_and_all_go_on()
+    {
+        using var server = new TestServer();
+        server.StartHost();
+
+        Assert.Equal("admin", await (await server.SendAsync(HttpMethod.Post, "/ui-requests/SecretRequest", "admin")).Content.ReadAsStringAsync());
+        Assert.Equal("", await (await server.SendAsync(HttpMethod.Post, "/ui-requests/SecretRequest", null)).Content.ReadAsStringAsync());
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "/ui-requests/OpenRequest", null)).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "/ui-requests/Unknown", null)).StatusCode);
     }
 
     [Fact]
