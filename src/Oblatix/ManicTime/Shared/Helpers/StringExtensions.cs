@@ -2,6 +2,9 @@ namespace Oblatix.ManicTime.Shared.Helpers;
 
 public static class StringExtensions
 {
+    public static bool EqualsIgnoringCase(this string? value, string? other) =>
+        string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+
     /// <summary>Lower-cases the first character only, e.g. "RelatedActivityId" gives "relatedActivityId".</summary>
     public static string ToCamelCase(this string value) =>
         value.Length == 0 ? value : char.ToLowerInvariant(value[0]) + value.Substring(1);
