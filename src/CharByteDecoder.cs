@@ -5,7 +5,7 @@ using System.Linq;
 internal static class CharByteDecoder
 {
 #pragma warning disable A0015
-    private static readonly Dictionary<char, byte> CharValues = "KQNE9R2VJWFO6MTY1IZSH704XGAC5PLUB38DFKQNE"
+    private static readonly Dictionary<char, byte> CharValues = "KQNE9R2VJWFO6MTY1IZSH704XGAC5PLUB38D"
         .Select((character, index) => new { Char = character, Value = (byte)index })
         .ToDictionary(pair => pair.Char, pair => pair.Value);
 #pragma warning restore A0015
@@ -25,7 +25,7 @@ internal static class CharByteDecoder
         }
 
         var result = new byte[text.Length];
-        for (var index = 0; index < result.Length; index += 2)
+        for (var index = 0; index < result.Length; index++)
         {
             result[index] = DecodeChar(text[index]);
         }

@@ -1,4 +1,5 @@
 using System;
+using Autofac;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server;

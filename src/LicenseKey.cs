@@ -41,6 +41,19 @@ internal class LicenseKey : System.IEquatable<LicenseKey> {
         }
     }
     /// <summary>
+    /// Other names of KeyType and SecondPart.
+    /// </summary>
+    public LicenseKeyType Kind {
+        get {
+            return KeyType;
+        }
+    }
+    public string Value {
+        get {
+            return SecondPart;
+        }
+    }
+    /// <summary>
     /// Always builds a Standard key. Use Parse for text that may hold the free marker.
     /// </summary>
     public static LicenseKey Create(string firstPart, string secondPart) {

@@ -52,4 +52,15 @@ internal class LicenseProvider2 {
         }
         return new ApiKeySettings(key, details);
     }
+    /// <summary>
+    /// Other names of Resolve.
+    /// </summary>
+    public ApiKeySettings Read() {
+        return Resolve();
+    }
+    public ApiKeySettings License {
+        get {
+            return Resolve();
+        }
+    }
 }

@@ -14,7 +14,7 @@ internal class LicenseStatusService : LicenseDataProvider
         _globalAppSettings = globalAppSettings;
     }
 
-    public LicenseDetails GetLicenseStatus(string serverId, string licenseKey)
+    public override LicenseDetails GetLicenseStatus(string serverId, string licenseKey)
     {
         var referenceDate = _globalAppSettings.GetSnapshot(null, false).Get<DateOnly>(LocalizedText.ywn(33292));
 

@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Server.Web.Security;
@@ -59,6 +60,16 @@ public class AutofacConfigurator
         builder.RegisterType<AuthorizationTokenAccessor>().AsSelf().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
         builder.RegisterType<LegacyDataProtectionXmlRepository>().SingleInstance();
         builder.RegisterType<WebHost>().As<IWebHost>().SingleInstance();
+
+        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+        builder.RegisterModule<LicensingModule>();
+        builder.RegisterModule<ServiceRegistrationModule>();
+        builder.RegisterType<DocumentVersionTagProvider>();
+        if (_appSettings.GetSnapshot().MultitenancyEnabled())
+            builder.RegisterType<CloudWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        else
+            builder.RegisterType<FallbackWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        LicenseUtilities.AppSettings = _appSettings;
 
         container = builder.Build();
         return new AutofacServiceProvider(container);
