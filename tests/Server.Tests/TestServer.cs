@@ -52,6 +52,7 @@ public sealed class TestServer : IDisposable
     /// </summary>
     public async Task<IServiceProvider> StartContainerAsync()
     {
+        Directory.CreateDirectory(Settings.GetSnapshot().DataDir()); // as WebHostController.Initialize does
         Services = AutofacConfiguratorFactory.Create(Settings, Arguments).Configure();
         await Services.GetRequiredService<StartupServiceController>().StartAllServicesAsync(CancellationToken.None);
         return Services;
