@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -117,13 +118,21 @@ public class AutofacConfigurator
         builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterPrimaryTeams();
         builder.RegisterActiveDirectory();
-        // Until the licence issue lands: the interim LicenseProvider2 (src/LicenseProvider2.Interim.cs).
-        builder.RegisterType<LicenseProvider2>().SingleInstance();
         builder.RegisterBuildCallback(scope =>
         {
             Permissions.Shared = scope.Resolve<Permissions>();
             SystemSettingsCache.Current = scope.Resolve<SystemSettingsCache>();
         });
+
+        // Licence, keys and ciphers.
+        builder.RegisterModule<LicensingModule>();
+        builder.RegisterModule<ServiceRegistrationModule>();
+        builder.RegisterType<DocumentVersionTagProvider>();
+        if (_appSettings.GetSnapshot().MultitenancyEnabled())
+            builder.RegisterType<CloudWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        else
+            builder.RegisterType<FallbackWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        LicenseUtilities.AppSettings = _appSettings;
 
         container = builder.Build();
         return new AutofacServiceProvider(container);
