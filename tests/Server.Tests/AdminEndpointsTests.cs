@@ -1,6 +1,7 @@
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
@@ -99,5 +100,35 @@ public class AdminEndpointsTests
         await server.SendAsync(HttpMethod.Post, "/ui-api/screenshotsSettings?screenshotsEnabled=false", "admin");
 
         Assert.Equal("{\"enabled\":true,\"dir\":null,\"keepDays\":null}", await GetStringAsync(server, "/ui-api/screenshotsSettings"));
+    }
+
+    [Fact]
+    public async Task License_reads_and_checks_give_users_without_EditSettings_nothing_and_end_at_the_hidden_values_for_the_admin()
+    {
+        using var server = new TestServer();
+        server.StartHost();
+        await server.Services.GetRequiredService<IUserDatabase>().SaveAsync(ServerUser.CreateNew("ManicTime", "user", "user", "User"), CancellationToken.None);
+
+        Assert.Equal(HttpStatusCode.NoContent, (await server.SendAsync(HttpMethod.Get, "/ui-api/license", "user")).StatusCode);
+        Assert.Equal("{\"errorMessage\":null,\"freeUpgradeExpirationDate\":null,\"quantity\":null}", await GetStringAsync(server, "/ui-api/license/check?licenseName=A&licenseKey=B", "user"));
+        Assert.Equal(HttpStatusCode.InternalServerError, (await server.SendAsync(HttpMethod.Get, "/ui-api/license", "admin")).StatusCode);
+        Assert.Contains("Hidden value 0 is not available.", server.ReadLog());
+        Assert.Equal(HttpStatusCode.InternalServerError, (await server.SendAsync(HttpMethod.Get, "/ui-api/license/check?licenseName=A&licenseKey=B", "admin")).StatusCode);
+        Assert.Contains("LicenseStatusService.GetLicenseStatus", server.ReadLog());
+    }
+
+    [Fact]
+    public async Task License_post_stores_the_trial_refuses_an_unchecked_license_and_ignores_other_types()
+    {
+        using var server = new TestServer();
+        server.StartHost();
+        StringContent Json(string type) => new("{\"licenseType\":\"" + type + "\",\"licenseName\":\"A\",\"licenseKey\":\"B\"}", System.Text.Encoding.UTF8, "application/json");
+        string? StoredLicense() => server.Settings.GetSnapshot().GetClientSettings()?.DeserializeGlobal()?.Licensing?.License;
+
+        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "/ui-api/license", "admin", Json("other"))).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await server.SendAsync(HttpMethod.Post, "/ui-api/license", "admin", Json("license"))).StatusCode);
+        Assert.Null(StoredLicense());
+        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "/ui-api/license", "admin", Json("trial"))).StatusCode);
+        Assert.Equal("", StoredLicense());
     }
 }

@@ -41,7 +41,6 @@ public class StorageConfigurationStartupService : IStartupService
             throw new NotSupportedException($"Storage provider {DefaultProviderName} is not supported.");
 
         var filePath = Path.Combine(_appSettings.GetSnapshot().DataDir(), "Server.db");
-        Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
         Database.Current = new Database(filePath);
         await using var connection = await Database.Current.OpenNewConnectionAsync().ConfigureAwait(false);
         foreach (var statement in Schema)
