@@ -37,23 +37,16 @@ public class ServerStartTests
     public void Host_starts_answers_and_stops_with_its_startup_services()
     {
         using var server = new TestServer();
-        var console = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(console);
-        try
+        var console = CaptureConsole(() =>
         {
             server.StartHost();
             Assert.Equal(System.Net.HttpStatusCode.NotFound, server.Http.GetAsync("/unknown").Result.StatusCode);
             Assert.Throws<InvalidOperationException>(() => server.Controller!.Initialize<Oblatix.ManicTime.Server.Web.Startup>(server.Arguments, [], true));
             server.Controller!.Stop("test");
-        }
-        finally
-        {
-            Console.SetOut(original);
-        }
+        });
 
-        Assert.Matches(@"Server \d+\.\d+\.\d+ started\.", console.ToString());
-        Assert.Contains("stopped.", console.ToString());
+        Assert.Matches(@"Server \d+\.\d+\.\d+ started\.", console);
+        Assert.Contains("stopped.", console);
         Assert.True(File.Exists(Path.Combine(server.Folder, "Data", "Server.db")));
         var log = server.ReadLog();
         Assert.Contains("Interactive: ", log);
@@ -69,19 +62,9 @@ public class ServerStartTests
     public void Stop_before_initialize_still_writes_the_stopped_line()
     {
         using var server = new TestServer();
-        var console = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(console);
-        try
-        {
-            new WebHostController(server.Settings, server.Log, () => TimeSpan.Zero).Stop("early");
-        }
-        finally
-        {
-            Console.SetOut(original);
-        }
+        var console = CaptureConsole(() => new WebHostController(server.Settings, server.Log, () => TimeSpan.Zero).Stop("early"));
 
-        Assert.Contains("stopped.", console.ToString());
+        Assert.Contains("stopped.", console);
         Assert.Contains("Stopping server (early)...", server.ReadLog());
     }
 
@@ -138,21 +121,14 @@ public class ServerStartTests
     [Fact]
     public void Json_output_joins_text_without_a_line_ending_to_the_next_line()
     {
-        var console = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(console);
-        try
+        var output = new JsonSerializedConsoleWriterOutput();
+        var console = CaptureConsole(() =>
         {
-            var output = new JsonSerializedConsoleWriterOutput();
             output.Write(ConsoleWriterEntryType.Info, "a", ConsoleLineEnding.None);
             output.Write(ConsoleWriterEntryType.Info, "b", ConsoleLineEnding.NewLine);
-        }
-        finally
-        {
-            Console.SetOut(original);
-        }
+        });
 
-        Assert.Equal("{\"Type\":\"Info\",\"Data\":\"ab\"}" + Environment.NewLine, console.ToString());
+        Assert.Equal("{\"Type\":\"Info\",\"Data\":\"ab\"}" + Environment.NewLine, console);
     }
 
     [Fact]
@@ -198,6 +174,23 @@ public class ServerStartTests
         var stream = new MemoryStream();
         await new[] { new { Name = "a" }, new { Name = "b" } }.ToAsyncEnumerable().WriteToNdJsonStreamAsync(stream);
         Assert.Equal("{\"name\":\"a\"}\n{\"name\":\"b\"}\n", Encoding.UTF8.GetString(stream.ToArray()));
+    }
+
+    private static string CaptureConsole(Action action)
+    {
+        var console = new StringWriter();
+        var original = Console.Out;
+        Console.SetOut(console);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(original);
+        }
+
+        return console.ToString();
     }
 
     private sealed class Recorder(List<ITelemetry> passed) : ITelemetryProcessor
