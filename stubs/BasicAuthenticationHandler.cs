@@ -21,10 +21,14 @@ namespace Server.Stubs;
 /// their rights over their members from TeamMembersChecker). Without credentials the request is
 /// challenged with 401.
 /// </summary>
-public class BasicAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
-    : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
+public class BasicAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
 {
     public const string SchemeName = "Basic";
+
+    public BasicAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
+        : base(options, logger, encoder)
+    {
+    }
 
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
     {

@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
 using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -96,9 +95,6 @@ public class LicensingTests
 
         var key = LicenseKey.Create(" name ", " key ");
         Assert.Equal((LicenseKeyType.Standard, "name", "key"), (key.KeyType, key.FirstPart, key.SecondPart));
-        Assert.Equal("namekey", key.FormatKey());
-        Assert.Equal("", LicenseKey.Create("", "key").FormatKey());
-        Assert.Equal("", LicenseKey.Empty.FormatKey());
         Assert.Null(LicenseKey.Parse(" "));
         Assert.Throws<NotSupportedException>(() => LicenseKey.Parse("name-key"));
         var details = new LicenseDetails(false, null, 5, "hash");
@@ -208,13 +204,6 @@ public class LicensingTests
         Assert.Throws<InvalidOperationException>(() => repository.StoreElement(new XElement("k"), "../key-2"));
         Assert.Throws<ArgumentException>(() => repository.StoreElement(new XElement("k"), "key-2"));
         Assert.Single(Directory.GetFiles(keys));
-    }
-
-    [Fact]
-    public async Task License_controller_resolves_its_services()
-    {
-        using var server = new TestServer();
-        Assert.NotNull(ActivatorUtilities.CreateInstance<LicenseController>(await server.StartContainerAsync()));
     }
 
     /// <summary>

@@ -68,6 +68,20 @@ public class ServerStartTests
         Assert.Contains("Stopping server (early)...", server.ReadLog());
     }
 
+    [Fact]
+    public void A_cancelled_start_gives_up_before_the_startup_services_start()
+    {
+        using var server = new TestServer();
+        var controller = new WebHostController(server.Settings, server.Log, () => TimeSpan.Zero);
+        CaptureConsole(() =>
+        {
+            Assert.Throws<OperationCanceledException>(() => controller.Initialize<Oblatix.ManicTime.Server.Web.Startup>(server.Arguments, [], true, new CancellationToken(true)));
+            controller.Stop("cancelled");
+        });
+
+        Assert.False(File.Exists(Path.Combine(server.Folder, "Data", "Server.db")));
+    }
+
     /// <summary>
     /// The program itself, started as the README starts it, with another settings file and --json,
     /// and stopped by SIGTERM.

@@ -346,6 +346,7 @@ public sealed class UsersTests : IDisposable
 
         Assert.Equal([ServerUserOperation.View, ServerUserOperation.Edit], byManager[member.UserId]);
         Assert.Empty(byManager[stranger.UserId]);
+        Assert.Empty(await _users.GetAllowedOperationsAsync(member, stranger.UserId, Ct));
         Assert.Equal([ServerUserOperation.View, ServerUserOperation.Edit], byAdmin);
         Assert.Equal([ServerUserOperation.View, ServerUserOperation.Edit], listed[member.UserId]);
         Assert.True(await _users.HasUserOperationAsync(stranger.UserId, member, ServerUserOperation.Edit, Ct));

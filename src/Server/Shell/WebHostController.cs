@@ -109,7 +109,7 @@ namespace Server.Shell
         }
 
         [SuppressMessage("Maintainability", "CA1506")]
-        public string? Initialize<TStartup>(ServerStartupArguments startupArguments, System.Reflection.Assembly[] additionalControllerAssemblies, bool start) where TStartup : class
+        public string? Initialize<TStartup>(ServerStartupArguments startupArguments, System.Reflection.Assembly[] additionalControllerAssemblies, bool start, CancellationToken cancellationToken = default) where TStartup : class
         {
             // A second call would build a second container and host, so it is rejected.
             if (_serviceProvider is not null)
@@ -147,7 +147,7 @@ namespace Server.Shell
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
 
-                if (start && _webHost.Start())
+                if (start && _webHost.Start(cancellationToken))
                 {
                     return _webHost.Url;
                 }
@@ -166,14 +166,11 @@ namespace Server.Shell
         }
 
         /// <summary>
-        /// Starts as the Windows service does, with the process's arguments; a token cancelled
-        /// before the start keeps the host from being built.
+        /// Starts as the Windows service does, with the process's arguments; the token reaches the
+        /// startup services' start and the host's start, so cancelling it makes a running start give up.
         /// </summary>
-        public string? Start(CancellationToken cancellationToken)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            return Initialize<Startup>(ServerStartupArguments.Parse(Environment.GetCommandLineArgs()[1..]), [], start: true);
-        }
+        public string? Start(CancellationToken cancellationToken) =>
+            Initialize<Startup>(ServerStartupArguments.Parse(Environment.GetCommandLineArgs()[1..]), [], start: true, cancellationToken);
 
         public void Shutdown()
         {

@@ -41,8 +41,8 @@ namespace Server.Shell
         {
             try
             {
-                // Cancelling first keeps a start that has not begun yet from building the host
-                // after Stop.
+                // Cancelling first signals a still-running startup to give up before Stop tears
+                // the host down.
                 _cancellationTokenSource.Cancel();
                 _webHostController.Stop("Windows service stop command received");
             }

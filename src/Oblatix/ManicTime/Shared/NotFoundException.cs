@@ -1,3 +1,8 @@
 namespace Oblatix.ManicTime.Shared;
 
-public class NotFoundException(string message) : Exception(message);
+public class NotFoundException : Exception
+{
+    public NotFoundException(string message) : base(message)
+    {
+    }
+}

@@ -9,11 +9,17 @@ namespace Oblatix.ManicTime.Server.PrimaryTeams;
 /// Runs the updater once after the requested delay; a newer request before then replaces the older.
 /// Runs never overlap. After StopAsync nothing more runs.
 /// </summary>
-public class PrimaryTeamUpdaterScheduler(PrimaryTeamUpdater primaryTeamUpdater)
+public class PrimaryTeamUpdaterScheduler
 {
+    private readonly PrimaryTeamUpdater _primaryTeamUpdater;
     private readonly object _sync = new();
     private readonly SerialDisposable _pending = new();
     private Task _running = Task.CompletedTask;
+
+    public PrimaryTeamUpdaterScheduler(PrimaryTeamUpdater primaryTeamUpdater)
+    {
+        _primaryTeamUpdater = primaryTeamUpdater;
+    }
 
     public void Schedule(TimeSpan delay) => _pending.Disposable = Schedulers.TaskPool.Schedule(delay, Run);
 
@@ -42,7 +48,7 @@ public class PrimaryTeamUpdaterScheduler(PrimaryTeamUpdater primaryTeamUpdater)
     {
         try
         {
-            await primaryTeamUpdater.UpdateAsync(CancellationToken.None).ConfigureAwait(false);
+            await _primaryTeamUpdater.UpdateAsync(CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

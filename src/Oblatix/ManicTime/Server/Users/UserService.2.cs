@@ -181,8 +181,8 @@ public partial class UserService : IUserService
         var memberShips = await Permissions.Shared.GetEffectiveManagerGroupMembershipAsync();
         // Usernames are compared ignoring case, so "Ann" and "ann" match the same membership.
         var isManagerOfGroup =
-            memberShips.Any(membership => membership.Value.Contains(user.Username, StringComparer.OrdinalIgnoreCase));
-        // Being manager of any group that contains this username grants every operation, so View
+            memberShips.TryGetValue(currentUserId, out var members) && members.Contains(user.Username, StringComparer.OrdinalIgnoreCase);
+        // The current user being manager of a group that contains this username grants every operation, so View
         // and Edit are not checked separately in that case.
         if (isManagerOfGroup) return true;
         var isAllowed =

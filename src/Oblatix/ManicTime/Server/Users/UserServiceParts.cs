@@ -51,15 +51,26 @@ public class TokenGenerator
 /// oneself, and to others when the authentication is the built-in type and the user count is below the
 /// licence limit.
 /// </summary>
-public class UserAllowedOperationsBuilder(string authenticationType, int currentUserId, bool isUserCountBelowLicenseLimit)
+public class UserAllowedOperationsBuilder
 {
+    private readonly string _authenticationType;
+    private readonly int _currentUserId;
+    private readonly bool _isUserCountBelowLicenseLimit;
+
+    public UserAllowedOperationsBuilder(string authenticationType, int currentUserId, bool isUserCountBelowLicenseLimit)
+    {
+        _authenticationType = authenticationType;
+        _currentUserId = currentUserId;
+        _isUserCountBelowLicenseLimit = isUserCountBelowLicenseLimit;
+    }
+
     public IReadOnlySet<ServerUserOperation> Build(ServerUser user)
     {
         var operations = new HashSet<ServerUserOperation>();
         if (user.Deleted)
             return operations;
         operations.Add(ServerUserOperation.View);
-        if (user.UserId == currentUserId || (authenticationType == "ManicTime" && isUserCountBelowLicenseLimit))
+        if (user.UserId == _currentUserId || (_authenticationType == "ManicTime" && _isUserCountBelowLicenseLimit))
             operations.Add(ServerUserOperation.Edit);
         return operations;
     }
@@ -68,9 +79,16 @@ public class UserAllowedOperationsBuilder(string authenticationType, int current
 /// <summary>
 /// The operations of many users, one by one; GetAllowedOperations and Build are one method.
 /// </summary>
-public class UsersAllowedOperationsBuilder(UserAllowedOperationsBuilder userAllowedOperationsBuilder)
+public class UsersAllowedOperationsBuilder
 {
-    public IReadOnlySet<ServerUserOperation> Build(ServerUser user) => userAllowedOperationsBuilder.Build(user);
+    private readonly UserAllowedOperationsBuilder _userAllowedOperationsBuilder;
+
+    public UsersAllowedOperationsBuilder(UserAllowedOperationsBuilder userAllowedOperationsBuilder)
+    {
+        _userAllowedOperationsBuilder = userAllowedOperationsBuilder;
+    }
+
+    public IReadOnlySet<ServerUserOperation> Build(ServerUser user) => _userAllowedOperationsBuilder.Build(user);
 
     public IReadOnlySet<ServerUserOperation> GetAllowedOperations(ServerUser user) => Build(user);
 }
@@ -78,8 +96,17 @@ public class UsersAllowedOperationsBuilder(UserAllowedOperationsBuilder userAllo
 /// <summary>
 /// Team managers and explicit rights. The container sets Shared.
 /// </summary>
-public class Permissions(TeamDatabase teamDatabase, IUserDatabase userDatabase)
+public class Permissions
 {
+    private readonly TeamDatabase _teamDatabase;
+    private readonly IUserDatabase _userDatabase;
+
+    public Permissions(TeamDatabase teamDatabase, IUserDatabase userDatabase)
+    {
+        _teamDatabase = teamDatabase;
+        _userDatabase = userDatabase;
+    }
+
     public static Permissions Shared { get; set; } = null!;
 
     /// <summary>
@@ -87,8 +114,8 @@ public class Permissions(TeamDatabase teamDatabase, IUserDatabase userDatabase)
     /// </summary>
     public async Task<IReadOnlyDictionary<int, string[]>> GetEffectiveManagerGroupMembershipAsync()
     {
-        var usernames = (await userDatabase.GetAllUsersAsync(CancellationToken.None).ConfigureAwait(false)).ToDictionary(u => u.UserId, u => u.Username);
-        var teams = await teamDatabase.GetAllAsync(CancellationToken.None).ConfigureAwait(false);
+        var usernames = (await _userDatabase.GetAllUsersAsync(CancellationToken.None).ConfigureAwait(false)).ToDictionary(u => u.UserId, u => u.Username);
+        var teams = await _teamDatabase.GetAllAsync(CancellationToken.None).ConfigureAwait(false);
         return teams.SelectMany(t => t.Members.Where(m => m.IsManager).Select(manager => (manager.UserId, Members: t.Members.Where(m => m.UserId != manager.UserId))))
             .GroupBy(a => a.UserId)
             .ToDictionary(g => g.Key, g => g.SelectMany(a => a.Members).Select(m => usernames.GetValueOrDefault(m.UserId)).OfType<string>().Distinct().ToArray());
@@ -98,17 +125,24 @@ public class Permissions(TeamDatabase teamDatabase, IUserDatabase userDatabase)
     /// Users may do anything to themselves, and administrators to anyone.
     /// </summary>
     public async Task<bool> CurrentUserIsAllowedExplicitlyAsync(int userId, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken) =>
-        userId == currentUserId || (await userDatabase.GetAsync(currentUserId, cancellationToken).ConfigureAwait(false))?.Role == UserRole.Admin;
+        userId == currentUserId || (await _userDatabase.GetAsync(currentUserId, cancellationToken).ConfigureAwait(false))?.Role == UserRole.Admin;
 }
 
 /// <summary>
 /// System settings read from the server's settings; the container sets Current.
 /// </summary>
-public class SystemSettingsCache(GlobalAppSettings globalAppSettings)
+public class SystemSettingsCache
 {
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public SystemSettingsCache(GlobalAppSettings globalAppSettings)
+    {
+        _globalAppSettings = globalAppSettings;
+    }
+
     public static SystemSettingsCache Current { get; set; } = null!;
 
-    public bool CombineUsersWithSameUsernameAcrossDomains => globalAppSettings.GetSnapshot().Get<bool>("CombineUsersWithSameUsernameAcrossDomains");
+    public bool CombineUsersWithSameUsernameAcrossDomains => _globalAppSettings.GetSnapshot().Get<bool>("CombineUsersWithSameUsernameAcrossDomains");
 }
 
 public partial class UserService

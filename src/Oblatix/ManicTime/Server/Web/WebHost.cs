@@ -23,7 +23,7 @@ public interface IWebHost
 
     void Initialize<TStartup>(Assembly[] additionalControllerAssemblies, FileLoggerWriter fileLoggerWriter) where TStartup : class;
 
-    bool Start();
+    bool Start(CancellationToken cancellationToken = default);
 
     void Stop(string reason);
 }
@@ -63,12 +63,12 @@ public class WebHost : IWebHost, IDisposable
     }
 
     /// <summary>
-    /// Starts the startup services, then the host.
+    /// Starts the startup services, then the host; a cancelled token makes either give up.
     /// </summary>
-    public bool Start()
+    public bool Start(CancellationToken cancellationToken = default)
     {
-        _startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
-        _host!.Start();
+        _startupServiceController.StartAllServicesAsync(cancellationToken).GetAwaiter().GetResult();
+        _host!.StartAsync(cancellationToken).GetAwaiter().GetResult();
         Url = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return true;
     }

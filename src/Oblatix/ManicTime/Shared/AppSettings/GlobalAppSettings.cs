@@ -98,18 +98,32 @@ public class GlobalAppSettings
             ? JsonConvert.DeserializeObject<Dictionary<string, JObject>>(File.ReadAllText(ScopesFilePath))!
             : new Dictionary<string, JObject>();
 
-    private sealed class Snapshot(JObject values) : IGlobalAppSettingsSnapshot
+    private sealed class Snapshot : IGlobalAppSettingsSnapshot
     {
+        private readonly JObject _values;
+
+        public Snapshot(JObject values)
+        {
+            _values = values;
+        }
+
         public T Get<T>(string key)
         {
-            var token = values.SelectToken(key);
+            var token = _values.SelectToken(key);
             return token == null || token.Type == JTokenType.Null ? default! : token.ToObject<T>()!;
         }
     }
 
-    private sealed class Subscription(Action dispose) : IDisposable
+    private sealed class Subscription : IDisposable
     {
-        public void Dispose() => dispose();
+        private readonly Action _dispose;
+
+        public Subscription(Action dispose)
+        {
+            _dispose = dispose;
+        }
+
+        public void Dispose() => _dispose();
     }
 }
 

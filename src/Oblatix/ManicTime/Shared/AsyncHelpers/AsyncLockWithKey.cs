@@ -4,9 +4,15 @@ namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 /// One asynchronous lock per key. With autoCompleteScheduledCountCall, a key's lock is dropped once no
 /// one holds or waits for it.
 /// </summary>
-public class AsyncLockWithKey(bool autoCompleteScheduledCountCall = false)
+public class AsyncLockWithKey
 {
+    private readonly bool _autoCompleteScheduledCountCall;
     private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Count)> _locks = new();
+
+    public AsyncLockWithKey(bool autoCompleteScheduledCountCall = false)
+    {
+        _autoCompleteScheduledCountCall = autoCompleteScheduledCountCall;
+    }
 
     public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken)
     {
@@ -36,15 +42,22 @@ public class AsyncLockWithKey(bool autoCompleteScheduledCountCall = false)
             var entry = _locks[key];
             if (held)
                 entry.Semaphore.Release();
-            if (entry.Count == 1 && autoCompleteScheduledCountCall)
+            if (entry.Count == 1 && _autoCompleteScheduledCountCall)
                 _locks.Remove(key);
             else
                 _locks[key] = (entry.Semaphore, entry.Count - 1);
         }
     }
 
-    private sealed class Releaser(Action release) : IDisposable
+    private sealed class Releaser : IDisposable
     {
-        public void Dispose() => release();
+        private readonly Action _release;
+
+        public Releaser(Action release)
+        {
+            _release = release;
+        }
+
+        public void Dispose() => _release();
     }
 }

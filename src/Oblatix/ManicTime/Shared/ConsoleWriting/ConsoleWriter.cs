@@ -62,9 +62,16 @@ public static class ConsoleWriter
         }
     }
 
-    private sealed class CapturingWriter(TextWriter original) : TextWriter
+    private sealed class CapturingWriter : TextWriter
     {
-        public override Encoding Encoding => original.Encoding;
+        private readonly TextWriter _original;
+
+        public CapturingWriter(TextWriter original)
+        {
+            _original = original;
+        }
+
+        public override Encoding Encoding => _original.Encoding;
 
         public override void Write(char value) => Write(value.ToString());
 
@@ -74,16 +81,16 @@ public static class ConsoleWriter
 
         public override void WriteLine() => WriteLine("");
 
-        public override void Flush() => original.Flush();
+        public override void Flush() => _original.Flush();
 
         private void Forward(string text, ConsoleLineEnding lineEnding)
         {
             if (_writing)
             {
                 if (lineEnding == ConsoleLineEnding.NewLine)
-                    original.WriteLine(text);
+                    _original.WriteLine(text);
                 else
-                    original.Write(text);
+                    _original.Write(text);
                 return;
             }
 

@@ -53,8 +53,17 @@ public class FileLoggerWriter : ILoggerProvider
     {
     }
 
-    private sealed class FileLogger(FileLoggerWriter writer, string category) : ILogger
+    private sealed class FileLogger : ILogger
     {
+        private readonly FileLoggerWriter _writer;
+        private readonly string _category;
+
+        public FileLogger(FileLoggerWriter writer, string category)
+        {
+            _writer = writer;
+            _category = category;
+        }
+
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
 
         public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Information;
@@ -62,7 +71,7 @@ public class FileLoggerWriter : ILoggerProvider
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
             if (IsEnabled(logLevel))
-                writer.Write(logLevel, category, formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception));
+                _writer.Write(logLevel, _category, formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception));
         }
     }
 }

@@ -15,11 +15,17 @@ public static class Profiler
 
     public static IDisposable Task(string name) => NewTask(name);
 
-    private sealed class ProfilerTask(string name) : IDisposable
+    private sealed class ProfilerTask : IDisposable
     {
+        private readonly string _name;
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
 
-        public void Dispose() => Completed.Enqueue((name, _stopwatch.Elapsed));
+        public ProfilerTask(string name)
+        {
+            _name = name;
+        }
+
+        public void Dispose() => Completed.Enqueue((_name, _stopwatch.Elapsed));
     }
 }
 

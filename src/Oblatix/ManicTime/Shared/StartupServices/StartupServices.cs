@@ -32,6 +32,7 @@ public class StartupServiceController
     {
         foreach (var service in _services)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             await service.StartAsync(cancellationToken).ConfigureAwait(false);
             _started.Push(service);
         }

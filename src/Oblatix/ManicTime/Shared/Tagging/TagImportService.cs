@@ -7,15 +7,22 @@ namespace Oblatix.ManicTime.Shared.Tagging;
 /// Copies one timeline's tags into another. The caller holds the target's update lock, so the target
 /// is read again under it.
 /// </summary>
-public class TagImportService(DocumentDatabase documents)
+public class TagImportService
 {
+    private readonly DocumentDatabase _documents;
+
+    public TagImportService(DocumentDatabase documents)
+    {
+        _documents = documents;
+    }
+
     public async Task ImportFromTimelineAsync(Timeline target, Timeline source, TagMode mode, CancellationToken cancellationToken)
     {
         var path = $"timelines/{target.TimelineKey}";
-        var stored = await documents.GetAsync<Timeline>(path, cancellationToken).ConfigureAwait(false)
+        var stored = await _documents.GetAsync<Timeline>(path, cancellationToken).ConfigureAwait(false)
                      ?? throw new NotFoundException($"Timeline {target.TimelineKey} not found!");
         // Create (the only mode): every source tag joins the target under a new id.
         stored.Tags.AddRange(source.Tags.Select(t => t with { Id = Guid.NewGuid() }));
-        await documents.SaveAsync(path, stored, cancellationToken).ConfigureAwait(false);
+        await _documents.SaveAsync(path, stored, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -12,9 +12,14 @@ public enum UiRequestAccess
 /// Marks a UI request type; its access says whether a request of it is authenticated.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class)]
-public class UiRequestAttribute(UiRequestAccess access) : Attribute
+public class UiRequestAttribute : Attribute
 {
-    public UiRequestAccess Access { get; } = access;
+    public UiRequestAttribute(UiRequestAccess access)
+    {
+        Access = access;
+    }
+
+    public UiRequestAccess Access { get; }
 }
 
 public static class UiRequestJsonOptions

@@ -298,10 +298,30 @@ public record UserTypeAndKey(string UserType, string UserKey)
     public static string Format(string userType, string userKey) => userType + ":" + userKey;
 }
 
-public class UserNotFoundException() : Exception("User not found.");
+public class UserNotFoundException : Exception
+{
+    public UserNotFoundException() : base("User not found.")
+    {
+    }
+}
 
-public class WindowsAccountNotUnique(string message) : Exception(message);
+public class WindowsAccountNotUnique : Exception
+{
+    public WindowsAccountNotUnique(string message) : base(message)
+    {
+    }
+}
 
-public class WindowsAccountNotInAdGroup(string message) : Exception(message);
+public class WindowsAccountNotInAdGroup : Exception
+{
+    public WindowsAccountNotInAdGroup(string message) : base(message)
+    {
+    }
+}
 
-public class WindowsAccountNotFound(string message) : Exception(message);
+public class WindowsAccountNotFound : Exception
+{
+    public WindowsAccountNotFound(string message) : base(message)
+    {
+    }
+}

@@ -18,8 +18,15 @@ public class TimelineLockService
         return new Releaser(semaphore);
     }
 
-    private sealed class Releaser(SemaphoreSlim semaphore) : IDisposable
+    private sealed class Releaser : IDisposable
     {
-        public void Dispose() => semaphore.Release();
+        private readonly SemaphoreSlim _semaphore;
+
+        public Releaser(SemaphoreSlim semaphore)
+        {
+            _semaphore = semaphore;
+        }
+
+        public void Dispose() => _semaphore.Release();
     }
 }

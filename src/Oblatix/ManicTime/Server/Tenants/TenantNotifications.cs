@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Tenants;
+
+public static class TenantNotifications
+{
+    public const string UserUpdateCollectionNotification = "UserUpdateCollection";
+}
