@@ -23,7 +23,7 @@ public interface IWebHost
 
     void Initialize<TStartup>(Assembly[] additionalControllerAssemblies, FileLoggerWriter fileLoggerWriter) where TStartup : class;
 
-    bool Start(CancellationToken cancellationToken = default);
+    bool Start(CancellationToken cancellationToken);
 
     void Stop(string reason);
 }
@@ -65,7 +65,7 @@ public class WebHost : IWebHost, IDisposable
     /// <summary>
     /// Starts the startup services, then the host; a cancelled token makes either give up.
     /// </summary>
-    public bool Start(CancellationToken cancellationToken = default)
+    public bool Start(CancellationToken cancellationToken)
     {
         _startupServiceController.StartAllServicesAsync(cancellationToken).GetAwaiter().GetResult();
         _host!.StartAsync(cancellationToken).GetAwaiter().GetResult();
