@@ -31,6 +31,8 @@ public class AdminEndpointsTests
         Assert.Equal("https://server", (string)deployment["server"]!["url"]!);
         Assert.Equal("secret", (string)deployment["server"]!["password"]!);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, "/ui-api/setup", "user")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Post, "/ui-api/setup", "user")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, "/ui-api/setup/checkUser?clientUsername=admin", "user")).StatusCode);
     }
 
     [Fact]
@@ -70,7 +72,10 @@ public class AdminEndpointsTests
 
         Assert.Equal("\"Invalid\"", await GetStringAsync(server, "/ui-api/setup/checkUser?clientUsername=name"));
         Assert.DoesNotContain("Error checking Windows user", server.ReadLog());
-        Assert.Equal("\"Invalid\"", await GetStringAsync(server, "/ui-api/setup/checkUser?clientUsername=DOMAIN%5Cname&clientPassword=p&updateClientPassword=true"));
+        // A new password travels in the form body, not in the URL.
+        var posted = await server.SendAsync(HttpMethod.Post, "/ui-api/setup/checkUser?clientUsername=DOMAIN%5Cname&updateClientPassword=true", "admin",
+            new FormUrlEncodedContent([new("clientPassword", "p")]));
+        Assert.Equal("\"Invalid\"", await posted.Content.ReadAsStringAsync());
         Assert.Contains("Error checking Windows user name", server.ReadLog());
     }
 

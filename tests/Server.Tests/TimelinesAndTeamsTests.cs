@@ -51,10 +51,20 @@ public sealed class TimelinesAndTeamsTests : IDisposable
         await StartAsync();
         var sourceTags = (await Get<ITimelineService>().GetTimelineAsync("laptop", Ct))!.Tags;
 
-        await MergeAsync("laptop", Operation.EditTimelines);
+        Task merge;
+        using (await Get<TimelineLockService>().LockTimelineForUpdateAsync("laptop", TimeSpan.Zero, Ct))
+        {
+            // A client sync holds the source when the merge starts, and adds a tag before it lets go.
+            merge = MergeAsync("laptop", Operation.EditTimelines);
+            await Task.Delay(500);
+            var synced = (await Get<ITimelineService>().GetTimelineAsync("laptop", Ct))!;
+            synced.Tags.Add(new(Guid.NewGuid(), "D"));
+            await SaveTimelineAsync(synced);
+        }
+        await merge;
 
         var target = (await Get<ITimelineService>().GetTimelineAsync("srv", Ct))!;
-        Assert.Equal(["A", "B", "C"], target.Tags.Select(t => t.Name));
+        Assert.Equal(["A", "B", "C", "D"], target.Tags.Select(t => t.Name));
         Assert.Empty(target.Tags.Select(t => t.Id).Intersect(sourceTags.Select(t => t.Id)));
         Assert.Null(await Get<ITimelineService>().GetTimelineAsync("laptop", Ct));
     }

@@ -32,7 +32,7 @@ public partial class UserService : IUserService
 		var cookieSecret = TripleDesCipher.Encrypt(userSource.CookieSecret);
 
 		var unlocked = found.Unlock(hashedPassword, token, cookieSecret);
-		return await _userDatabase.SaveAsync(unlocked, cancellationToken).ConfigureAwait(false);
+		return await _userDatabase.SaveAsync(unlocked, CancellationToken.None).ConfigureAwait(false);
 	}
 
 	private static bool LockSecretMatches(string expected, string actual)

@@ -175,10 +175,11 @@ public partial class UserService : IUserService
 			else
 			{
 				var userData = await _userDatabase.GetAsync(item2.Email, AccountType.Builtin, cancellationToken);
-				// The write is skipped when the builtin account found by email already matches
-				// every synced field, so unchanged users cause no database write and no log entry.
+				// The write is skipped when no builtin account has that email, or when the one found
+				// already matches every synced field, so unchanged users cause no database write and
+				// no log entry.
 				var flag = userData is User user && user.Role == item2.Role && user.FirstName == item2.FirstName && user.LastName == item2.LastName && user.Username == item2.Username && user.Department == item2.Department && user.Notes == item2.Notes && user.BusinessUnit == item2.BusinessUnit && user.Company == item2.Company;
-				if (!flag)
+				if (userData != null && !flag)
 				{
 					userData = User.FromUserDatabaseData(userData!) with
 					{
@@ -272,12 +273,12 @@ public partial class UserService : IUserService
 							// check decides.
 							if ((userSource3?.Email == item.Email && userSource3.Username == source.Username) || (hashSet != null && !hashSet.Contains(source.Username)))
 							{
-								hashSet.Add(userSource4.Username);
+								hashSet.Add(source.Username);
 								flag2 = true;
 							}
 							else
 							{
-								flag2 = await _userDatabase.IsUserInactiveOrNonExistentAsync(source.Username, source.Email, AccountType.Windows, cancellationToken);
+								flag2 = await _userDatabase.IsUserInactiveOrNonExistentAsync(source.Username, source.Role, AccountType.Windows, cancellationToken);
 							}
 						}
 						else

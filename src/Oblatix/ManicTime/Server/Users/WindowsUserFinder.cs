@@ -84,7 +84,7 @@ public class WindowsUserFinder : IWindowsUserFinder
         {
             // A new context is opened and disposed for each lookup.
             using var ct = new PrincipalContext(contextType);
-            var up = UserPrincipal.FindByIdentity(ct, securityIdentifier);
+            using var up = UserPrincipal.FindByIdentity(ct, securityIdentifier);
             if (up != null)
             {
                 // Falls back to the account name when no display name is set.

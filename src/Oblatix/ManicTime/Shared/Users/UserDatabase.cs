@@ -26,7 +26,7 @@ public interface IUserDatabase
 
     Task DeleteAsync(IUserSource user, string roleName, CancellationToken cancellationToken);
 
-    Task<bool> IsUserInactiveOrNonExistentAsync(string username, string roleOrEmail, AccountType accountType, CancellationToken cancellationToken);
+    Task<bool> IsUserInactiveOrNonExistentAsync(string username, string role, AccountType accountType, CancellationToken cancellationToken);
 
     Task<bool> IsUsernameOccupiedByLockedBuiltinUserAsync(string username, CancellationToken cancellationToken);
 }
@@ -135,10 +135,10 @@ public class UserDatabase : IUserDatabase
             new { user.UserType, user.UserKey, roleName }, cancellationToken);
 
     /// <summary>
-    /// True when no user of that account type has the username, or that user is archived. The callers
-    /// pass a role or an email as the second value; it does not decide.
+    /// True when no user of that account type has the username, or that user is archived. The role
+    /// does not decide.
     /// </summary>
-    public async Task<bool> IsUserInactiveOrNonExistentAsync(string username, string roleOrEmail, AccountType accountType, CancellationToken cancellationToken) =>
+    public async Task<bool> IsUserInactiveOrNonExistentAsync(string username, string role, AccountType accountType, CancellationToken cancellationToken) =>
         !(await GetAllAsync(accountType, cancellationToken).ConfigureAwait(false))
             .Any(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase) && !u.Archived);
 

@@ -39,7 +39,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
                 // with the same key stay quiet.
                 if (_apiKey != currentKey)
                 {
-                    _logger.LogInformation(_apiKey == "" ? "WebCat API key is not set" : "WebCat API key has been set");
+                    _logger.LogInformation(string.IsNullOrEmpty(_apiKey) ? "WebCat API key is not set" : "WebCat API key has been set");
                 }
 
                 _refreshApiKey = false;

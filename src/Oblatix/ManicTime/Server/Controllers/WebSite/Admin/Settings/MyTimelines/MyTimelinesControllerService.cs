@@ -63,21 +63,19 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
                 throw new OperationValidationException("Cannot merge same timeline!");
             }
 
-            // Each lock waits up to 10 seconds. Only one timeline is locked at a time, and this
-            // lock is released before the source is locked.
-            using (await _timelineLockService
-                       .LockTimelineForUpdateAsync(serverTagTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken)
-                       .ConfigureAwait(false))
-            {
-                await _tagImportService.ImportFromTimelineAsync(serverTagTimeline, sourceTimeline, TagMode.Create, cancellationToken).ConfigureAwait(false);
-            }
-
-            // The source is locked only for the delete. The import above ran while only the target
-            // was locked.
+            // Each lock waits up to 10 seconds. The source stays locked from before the import until
+            // it is deleted, so no change reaches it in between; the target is locked for the import.
             using (await _timelineLockService
                        .LockTimelineForUpdateAsync(sourceTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken)
                        .ConfigureAwait(false))
             {
+                using (await _timelineLockService
+                           .LockTimelineForUpdateAsync(serverTagTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken)
+                           .ConfigureAwait(false))
+                {
+                    await _tagImportService.ImportFromTimelineAsync(serverTagTimeline, sourceTimeline, TagMode.Create, cancellationToken).ConfigureAwait(false);
+                }
+
                 await _timelineService.DeleteTimelineAsync(
                     sourceTimeline.TimelineKey,
                     "Merged into server tag timeline",

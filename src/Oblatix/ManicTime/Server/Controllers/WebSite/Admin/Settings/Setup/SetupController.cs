@@ -47,9 +47,11 @@ public class SetupController : Controller
 
     [Authorize]
     [HttpGet]
+    [HttpPost]
     [Route("checkUser")]
-    public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
+    public async Task<object> CheckUser(string clientUsername, [FromForm] string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -95,6 +97,7 @@ public class SetupController : Controller
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
