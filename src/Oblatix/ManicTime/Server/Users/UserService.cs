@@ -110,10 +110,9 @@ public partial class UserService : IUserService
 		var user = await _userDatabase.GetAsync(userId, cancellationToken);
 		var userName = user?.Username;
 		var userEmail = user?.Email;
-		var user2 = user as IUserSource;
 		// A missing user throws here, before anything is deleted.
 		var userRoleName = user == null ? throw new InvalidOperationException($"Impossible to delete, non-existent user with ID {userId}.") : user.Role;
-		await _userDatabase.DeleteAsync(user2, userRoleName, cancellationToken);
+		await _userDatabase.DeleteAsync(user, userRoleName, cancellationToken);
 		if (userEmail != user.Email)
 		{
 			await _notificationService.SendNotificationToGroupMembersAsync([user], TenantNotifications.UserUpdateCollectionNotification, cancellationToken);
@@ -123,24 +122,24 @@ public partial class UserService : IUserService
 	[SupportedOSPlatform("windows")]
 	public async Task UpdateUserDetailsFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
 	{
-		var list = users.ToList();
-		List<IUserSource> list2 = [];
-		_logger.LogInformation("Found {UserCount} users", list.Count);
-		foreach (var item in list)
+		var serverUsers = users.ToList();
+		List<IUserSource> updates = [];
+		_logger.LogInformation("Found {UserCount} users", serverUsers.Count);
+		foreach (var serverUser in serverUsers)
 		{
-			if (item.AccessMethod == AccountType.Windows)
+			if (serverUser.AccessMethod == AccountType.Windows)
 			{
 				// The directory is searched by bare login, e.g. "CORP\jdoe" becomes "jdoe".
-				IUserSource? userSource = _windowsUserFinder.FindDomainUserLogin(RemoveDomainName(item.Username));
+				IUserSource? userSource = _windowsUserFinder.FindDomainUserLogin(RemoveDomainName(serverUser.Username));
 				if (userSource != null)
 				{
 					var emailAddress = userSource?.Email;
 					// An update is queued only when the directory has an email, the server user
 					// also has one, and the two differ ignoring case. The queued source keeps the
 					// server user's existing email.
-					if (!string.IsNullOrWhiteSpace(emailAddress) && !string.Equals(item.Email, emailAddress, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(item.Email))
+					if (!string.IsNullOrWhiteSpace(emailAddress) && !string.Equals(serverUser.Email, emailAddress, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(serverUser.Email))
 					{
-						list2.Add(new UserSource(userSource!.Username, userSource.FirstName, userSource.LastName, item.Email, item.Role, userSource.Company, userSource.Department, userSource.BusinessUnit, userSource.Notes));
+						updates.Add(new UserSource(userSource!.Username, userSource.FirstName, userSource.LastName, serverUser.Email, serverUser.Role, userSource.Company, userSource.Department, userSource.BusinessUnit, userSource.Notes));
 					}
 					// A Windows account found in the directory is never also checked as LDAP. It
 					// falls through to the LDAP branch only when the directory lookup finds
@@ -148,52 +147,52 @@ public partial class UserService : IUserService
 					continue;
 				}
 			}
-			if (item.AccessMethod == AccountType.Ldap)
+			if (serverUser.AccessMethod == AccountType.Ldap)
 			{
-				var email = _windowsUserFinder.FindWindowsUserByLdapAccount(item.Email);
+				var ldapUser = _windowsUserFinder.FindWindowsUserByLdapAccount(serverUser.Email);
 				// An entry is queued only when the directory username differs from the stored one
 				// ignoring case, that is, when a rename is needed.
-				if (email != null && !string.Equals(item.Username, email.Username, StringComparison.OrdinalIgnoreCase))
+				if (ldapUser != null && !string.Equals(serverUser.Username, ldapUser.Username, StringComparison.OrdinalIgnoreCase))
 				{
-					list2.Add(new UserSource(email.Username, email.FirstName, email.LastName, item.Email, item.Role, email.Company, email.Department, email.BusinessUnit, email.Notes));
+					updates.Add(new UserSource(ldapUser.Username, ldapUser.FirstName, ldapUser.LastName, serverUser.Email, serverUser.Role, ldapUser.Company, ldapUser.Department, ldapUser.BusinessUnit, ldapUser.Notes));
 				}
 			}
 		}
-		foreach (var item2 in list2)
+		foreach (var update in updates)
 		{
 			// With a limited seat count (any value below int.MaxValue), a rename is applied only
 			// when the target username is inactive or does not exist. Unlimited licenses skip this
 			// check.
-			if (_licenseReader.License.ConcurrentSeats < int.MaxValue && !(await _userDatabase.IsUserInactiveOrNonExistentAsync(item2.Username, item2.Role, item2.AccessType, cancellationToken)))
+			if (_licenseReader.License.ConcurrentSeats < int.MaxValue && !(await _userDatabase.IsUserInactiveOrNonExistentAsync(update.Username, update.Role, update.AccessType, cancellationToken)))
 			{
-				_logger.LogInformation("User '{Username}' will not be updated by Windows AD sync. Renaming user is not supported when there is a limited number of Concurrent Seats.", item2.Username);
+				_logger.LogInformation("User '{Username}' will not be updated by Windows AD sync. Renaming user is not supported when there is a limited number of Concurrent Seats.", update.Username);
 			}
-			else if (await _userDatabase.IsUsernameOccupiedByLockedBuiltinUserAsync(item2.Username, cancellationToken))
+			else if (await _userDatabase.IsUsernameOccupiedByLockedBuiltinUserAsync(update.Username, cancellationToken))
 			{
-				_logger.LogInformation("User '{Username}' will not be updated by Windows AD sync. There is a locked user with the same username.", item2.Username);
+				_logger.LogInformation("User '{Username}' will not be updated by Windows AD sync. There is a locked user with the same username.", update.Username);
 			}
 			else
 			{
-				var userData = await _userDatabase.GetAsync(item2.Email, AccountType.Builtin, cancellationToken);
+				var userData = await _userDatabase.GetAsync(update.Email, AccountType.Builtin, cancellationToken);
 				// The write is skipped when no builtin account has that email, or when the one found
 				// already matches every synced field, so unchanged users cause no database write and
 				// no log entry.
-				var flag = userData is User user && user.Role == item2.Role && user.FirstName == item2.FirstName && user.LastName == item2.LastName && user.Username == item2.Username && user.Department == item2.Department && user.Notes == item2.Notes && user.BusinessUnit == item2.BusinessUnit && user.Company == item2.Company;
-				if (userData != null && !flag)
+				var isUnchanged = userData is User user && user.Role == update.Role && user.FirstName == update.FirstName && user.LastName == update.LastName && user.Username == update.Username && user.Department == update.Department && user.Notes == update.Notes && user.BusinessUnit == update.BusinessUnit && user.Company == update.Company;
+				if (userData != null && !isUnchanged)
 				{
 					userData = User.FromUserDatabaseData(userData!) with
 					{
-						Role = item2.Role,
-						FirstName = item2.FirstName,
-						LastName = item2.LastName,
-						Username = item2.Username,
-						Department = item2.Department,
-						Notes = item2.Notes,
-						BusinessUnit = item2.BusinessUnit,
-						Company = item2.Company
+						Role = update.Role,
+						FirstName = update.FirstName,
+						LastName = update.LastName,
+						Username = update.Username,
+						Department = update.Department,
+						Notes = update.Notes,
+						BusinessUnit = update.BusinessUnit,
+						Company = update.Company
 					};
 					await _userDatabase.WriteUserAsync(userData, cancellationToken);
-					_logger.LogInformation("User '{Username}' updated", item2.Username);
+					_logger.LogInformation("User '{Username}' updated", update.Username);
 				}
 			}
 		}
@@ -201,12 +200,12 @@ public partial class UserService : IUserService
 		{
 			// Only the first backslash splits the name: "A\B\c" yields "B\c", and a name without a
 			// backslash is returned unchanged.
-			var num = domainUsername.IndexOf('\\');
-			if (num == -1)
+			var separatorIndex = domainUsername.IndexOf('\\');
+			if (separatorIndex == -1)
 			{
 				return domainUsername;
 			}
-			return domainUsername[(num + 1)..];
+			return domainUsername[(separatorIndex + 1)..];
 		}
 	}
 
@@ -217,82 +216,82 @@ public partial class UserService : IUserService
 		var userRoleService = new UserRoleService(allServerRoles);
 		// This case-insensitive set of every existing username is used to tell whether a secondary
 		// account's name is already taken.
-		var hashSet = new HashSet<string>((await _userDatabase.GetAllAsync(cancellationToken: cancellationToken)).AsEnumerable().Select((ServerUser u) => u.Username), StringComparer.OrdinalIgnoreCase);
-		List<UserSource> list = [];
+		var takenUsernames = new HashSet<string>((await _userDatabase.GetAllAsync(cancellationToken: cancellationToken)).AsEnumerable().Select((ServerUser u) => u.Username), StringComparer.OrdinalIgnoreCase);
+		List<UserSource> accountsToKeep = [];
 		_logger.LogInformation("Renaming Windows users with multiple accounts...");
 		// Windows accounts whose emails match ignoring case are treated as one person holding
 		// several accounts.
 		foreach (var group in (await _userDatabase.GetAllAsync(AccountType.Windows, cancellationToken)).GroupBy((ServerUser u) => u.Email, StringComparer.OrdinalIgnoreCase))
 		{
-			var userSource = group.FirstOrDefault(userRoleService.IsAdmin)?.MakeUserSource();
-			var userSource2 = group.FirstOrDefault(userRoleService.IsPowerUser)?.MakeUserSource();
-			var userSource3 = group.FirstOrDefault()?.MakeUserSource();
+			var admin = group.FirstOrDefault(userRoleService.IsAdmin)?.MakeUserSource();
+			var powerUser = group.FirstOrDefault(userRoleService.IsPowerUser)?.MakeUserSource();
+			var firstAccount = group.FirstOrDefault()?.MakeUserSource();
 			// The primary account is chosen in this order: the first admin, then the first power
 			// user, then the first account in the group.
-			var userSource4 = userSource ?? userSource2 ?? userSource3;
-			bool flag;
-			if (userSource4 != null)
+			var primaryAccount = admin ?? powerUser ?? firstAccount;
+			bool keepPrimary;
+			if (primaryAccount != null)
 			{
 				// With unlimited seats the primary account is always kept. Otherwise it is kept
 				// only if it is inactive or does not exist.
 				if (_licenseReader.License.ConcurrentSeats == int.MaxValue)
 				{
-					hashSet.Add(userSource4.Username);
-					flag = true;
+					takenUsernames.Add(primaryAccount.Username);
+					keepPrimary = true;
 				}
 				else
 				{
-					flag = await _userDatabase.IsUserInactiveOrNonExistentAsync(userSource4.Username, userSource4.Role, userSource4.AccessType, cancellationToken);
+					keepPrimary = await _userDatabase.IsUserInactiveOrNonExistentAsync(primaryAccount.Username, primaryAccount.Role, primaryAccount.AccessType, cancellationToken);
 				}
 			}
 			else
 			{
-				flag = false;
+				keepPrimary = false;
 			}
-			if (flag)
+			if (keepPrimary)
 			{
-				list.Add(userSource4);
-				_logger.LogInformation("   primary account: {Username}", userSource4!.Username);
-				bool flag2;
-				foreach (var item in group)
+				accountsToKeep.Add(primaryAccount);
+				_logger.LogInformation("   primary account: {Username}", primaryAccount!.Username);
+				bool keepSecondary;
+				foreach (var account in group)
 				{
-					if (!(item.Username != userSource4.Username))
+					if (!(account.Username != primaryAccount.Username))
 					{
 						continue;
 					}
-					var source = item.MakeUserSource();
+					var source = account.MakeUserSource();
 					// An admin account that matches the group's first account by both email and
 					// username is skipped. An admin with the same email but a different username
 					// is kept.
-					if (!userRoleService.IsAdmin(item) || !(userSource3?.Email == item.Email) || !(userSource3.Username == source.Username))
+					if (!userRoleService.IsAdmin(account) || !(firstAccount?.Email == account.Email) || !(firstAccount.Username == source.Username))
 					{
-						if (!userRoleService.IsAdmin(item) || !(userSource3?.Email == item.Email) || !(userSource3.Username != source.Username))
+						if (!userRoleService.IsAdmin(account) || !(firstAccount?.Email == account.Email) || !(firstAccount.Username != source.Username))
 						{
 							// Other accounts are kept when they are the group's first account or
 							// their username is not yet in use. In every other case the database
 							// check decides.
-							if ((userSource3?.Email == item.Email && userSource3.Username == source.Username) || (hashSet != null && !hashSet.Contains(source.Username)))
+							if ((firstAccount?.Email == account.Email && firstAccount.Username == source.Username) || (takenUsernames != null && !takenUsernames.Contains(source.Username)))
 							{
-								hashSet.Add(source.Username);
-								flag2 = true;
+								takenUsernames.Add(source.Username);
+								keepSecondary = true;
 							}
 							else
 							{
-								flag2 = await _userDatabase.IsUserInactiveOrNonExistentAsync(source.Username, source.Role, AccountType.Windows, cancellationToken);
+								keepSecondary = await _userDatabase.IsUserInactiveOrNonExistentAsync(source.Username, source.Role, AccountType.Windows, cancellationToken);
 							}
 						}
 						else
 						{
-							flag2 = true;
+							keepSecondary = true;
 						}
 					}
 					else
 					{
-						flag2 = false;
+						keepSecondary = false;
 					}
-					if (flag2)
+					if (keepSecondary)
 					{
-						list.Add(source);
+						accountsToKeep.Add(source);
 						_logger.LogInformation("   secondary account: {Username}", source.Username);
 					}
 					else
@@ -307,20 +306,20 @@ public partial class UserService : IUserService
 			}
 		}
 		// Nothing is written when no group produced an account to keep.
-		if (list.Count > 0)
+		if (accountsToKeep.Count > 0)
 		{
 			_logger.LogInformation("Updating the users with multiple accounts to the new usernames...");
 			// Windows entries are renamed first. LDAP entries are then reloaded by username and
 			// renamed from the current database data.
-			foreach (var item2 in list.Where((UserSource u) => u.AccessType == AccountType.Windows))
+			foreach (var windowsAccount in accountsToKeep.Where((UserSource u) => u.AccessType == AccountType.Windows))
 			{
-				await RenameUserAsync(item2, item2.Email, cancellationToken);
+				await RenameUserAsync(windowsAccount, windowsAccount.Email, cancellationToken);
 			}
-			foreach (var item3 in list.Where((UserSource u) => u.AccessType == AccountType.Ldap))
+			foreach (var ldapAccount in accountsToKeep.Where((UserSource u) => u.AccessType == AccountType.Ldap))
 			{
-				if (await _userDatabase.GetAsync(item3.Username, AccountType.Ldap, cancellationToken) is UserDatabaseData user)
+				if (await _userDatabase.GetAsync(ldapAccount.Username, AccountType.Ldap, cancellationToken) is UserDatabaseData user)
 				{
-					await RenameUserAsync(user, item3.Email, cancellationToken);
+					await RenameUserAsync(user, ldapAccount.Email, cancellationToken);
 				}
 			}
 		}

@@ -16,16 +16,16 @@ public class WindowsUserFinder : IWindowsUserFinder
     [SupportedOSPlatform("windows")]
     public WindowsUser? Find(string username)
     {
-        var usernameWithComplitedDomain = username.Contains('\\') || username.Contains('@') ? username :
+        var usernameWithCompletedDomain = username.Contains('\\') || username.Contains('@') ? username :
             SharedWindowsHelper.GetMachineNetBiosDomain() + @"\" + username;
 
-        var ntAccount = new NTAccount(usernameWithComplitedDomain);
+        var ntAccount = new NTAccount(usernameWithCompletedDomain);
         // Any SystemException from translation or lookup yields null instead of propagating.
         try
         {
             return FindByIdentityReference(ntAccount.Translate(typeof(SecurityIdentifier)));
         }
-        catch (System.SystemException)
+        catch (SystemException)
         {
             return null;
         }
@@ -83,13 +83,13 @@ public class WindowsUserFinder : IWindowsUserFinder
         try
         {
             // A new context is opened and disposed for each lookup.
-            using var ct = new PrincipalContext(contextType);
-            using var up = UserPrincipal.FindByIdentity(ct, securityIdentifier);
-            if (up != null)
+            using var context = new PrincipalContext(contextType);
+            using var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
+            if (userPrincipal != null)
             {
                 // Falls back to the account name when no display name is set.
-                var fullName = up.DisplayName ?? up.Name;
-                return new UserDetails(fullName, up.EmailAddress);
+                var fullName = userPrincipal.DisplayName ?? userPrincipal.Name;
+                return new UserDetails(fullName, userPrincipal.EmailAddress);
             }
         }
         catch (Exception e)

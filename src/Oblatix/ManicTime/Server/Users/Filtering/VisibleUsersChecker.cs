@@ -11,15 +11,15 @@ namespace Oblatix.ManicTime.Server.Users.Filtering;
 /// </summary>
 public class VisibleUsersChecker
 {
-    private readonly Oblatix.ManicTime.Server.Security.IUserAccessor _userAccessor;
-    private readonly Oblatix.ManicTime.Shared.Users.IUserDatabase _userDatabase;
-    private readonly Oblatix.ManicTime.Shared.Multitenancy.IMultitenancySettings _multitenancySettings;
+    private readonly IUserAccessor _userAccessor;
+    private readonly IUserDatabase _userDatabase;
+    private readonly IMultitenancySettings _multitenancySettings;
     private readonly TeamMembersChecker _teamMembersChecker;
     private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
 
     public VisibleUsersChecker(
         IAuthorizationTokenAccessor authorizationTokenAccessor,
-        Security.IUserAccessor userAccessor,
+        IUserAccessor userAccessor,
         IUserDatabase userDatabase,
         IMultitenancySettings multitenancySettings,
         TeamMembersChecker teamMembersChecker)

@@ -27,23 +27,23 @@ public partial class UserService : IUserService
             throw new NotFoundException($"User with id {userId} could not be found.");
         }
 
-        var owner = previousServerUser.UserType switch
+        var updatedUser = previousServerUser.UserType switch
         {
             "ManicTime" => previousServerUser.Update(email, previousServerUser.Name, email),
             "Windows" => previousServerUser.Update(previousServerUser.Username, previousServerUser.DisplayName, previousServerUser.UserKey, email),
             _ => throw new UserNotFoundException()
         };
 
-        if (owner.Password != null)
+        if (updatedUser.Password != null)
         {
-            owner = owner.ResetPasswordHard(owner.Password,
+            updatedUser = updatedUser.ResetPasswordHard(updatedUser.Password,
                 TripleDesCipher.Encrypt(_tokenGenerator.Generate()),
                 TripleDesCipher.Encrypt(_tokenGenerator.Generate())
             );
         }
 
-        await _userDatabase.SaveAsync(owner, CancellationToken.None).ConfigureAwait(false);
-        _logger.LogInformation($"User updated: {owner.UserId},{owner.UserKey},{owner.Username}");
+        await _userDatabase.SaveAsync(updatedUser, CancellationToken.None).ConfigureAwait(false);
+        _logger.LogInformation($"User updated: {updatedUser.UserId},{updatedUser.UserKey},{updatedUser.Username}");
     }
 
     public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser,

@@ -101,8 +101,7 @@ public partial class UserService : IUserService
         });
 
         // The refreshed copy is returned so the caller sees the Deleted flag as stored.
-        var i = await serverUser.RefreshAsync();
-        return i;
+        return await serverUser.RefreshAsync();
     }
 
     public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
