@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Xml.Linq;
 
 /// <summary>
-/// Both Initialize and InitializeLegacyKeysJsRandomSeed must run before any encrypt or decrypt
+/// Both Initialize and InitializeIv must run before any encrypt or decrypt
 /// call, or those calls throw.
 /// </summary>
 internal static class AssemblyLoader
@@ -17,7 +17,7 @@ internal static class AssemblyLoader
 		_aesKeyProvider = () => aesKey;
 	}
 
-	internal static void InitializeLegacyKeysJsRandomSeed(byte[] aesIV)
+	internal static void InitializeIv(byte[] aesIV)
 	{
 		_aesIVProvider = () => aesIV;
 	}

@@ -62,7 +62,7 @@ internal class LegacyDataProtectionXmlRepository : IXmlRepository
 		// Only top-level files matching key-*.xml are read; unreadable ones come back null and are
 		// filtered out.
 		return directory.EnumerateFileSystemInfos("key-*.xml", SearchOption.TopDirectoryOnly)
-						.Select(GetLegacyKeyRingTimelineElement)
+						.Select(GetLegacyKeyRingElement)
 						.Where(element => element is not null)
 						.Cast<XElement>()
 						.ToArray();
@@ -94,10 +94,10 @@ internal class LegacyDataProtectionXmlRepository : IXmlRepository
 
 	private DirectoryInfo GetDataProtectionKeyDirectory() => new(Path.Combine(_globalConfig.DataDir(), "Keys"));
 
-	private XElement GetLegacyKeyRingTimelineElement(FileSystemInfo keyFile) =>
-		GetLegacyKeyRingTimelineElement(keyFile.FullName);
+	private XElement GetLegacyKeyRingElement(FileSystemInfo keyFile) =>
+		GetLegacyKeyRingElement(keyFile.FullName);
 
-	private XElement GetLegacyKeyRingTimelineElement(string keyFile)
+	private XElement GetLegacyKeyRingElement(string keyFile)
 	{
 		XElement element;
 

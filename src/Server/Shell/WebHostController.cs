@@ -96,11 +96,11 @@ namespace Server.Shell
         /// <summary>
         /// Logs and swallows any exception, so one failed shutdown step does not abort the rest.
         /// </summary>
-        private void ExecuteAndLogError(Action a)
+        private void ExecuteAndLogError(Action action)
         {
             try
             {
-                a();
+                action();
             }
             catch (Exception ex)
             {
@@ -180,12 +180,12 @@ namespace Server.Shell
         /// <summary>
         /// Logs only when it actually creates the folder; an existing folder is left untouched.
         /// </summary>
-        private static void EnsureDirectoryExists(string s)
+        private static void EnsureDirectoryExists(string path)
         {
-            if (!Directory.Exists(s))
+            if (!Directory.Exists(path))
             {
-                Console.WriteLine("Creating directory: {0}", s);
-                Directory.CreateDirectory(s);
+                Console.WriteLine("Creating directory: {0}", path);
+                Directory.CreateDirectory(path);
             }
         }
 

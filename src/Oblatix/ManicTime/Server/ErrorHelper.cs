@@ -23,7 +23,7 @@ namespace Oblatix.ManicTime.Server
         {
             // Lookup failures are swallowed and give null, so building the message itself never
             // throws from the lookup.
-            var data = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var data = await GetTimelineDetailsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 
             // Falls back to the bare key when the timeline is missing or the lookup failed.
             if (data == null)
@@ -33,7 +33,7 @@ namespace Oblatix.ManicTime.Server
             return $"Error on timeline {data.Item1}, {data.Item2}, {data.Item3}, {data.Item4}. {ex}";
         }
 
-        private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>?> GetTimelineDetailsAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {

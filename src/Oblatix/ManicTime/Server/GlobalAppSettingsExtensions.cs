@@ -11,10 +11,10 @@ public static class GlobalAppSettingsExtensions
     private const string ClientSettingsKey = "ClientSettings";
 
     public static ClientSettingsValueDto GetClientSettings(this IGlobalAppSettingsSnapshot snapshot) =>
-        snapshot.Get<ClientSettingsValueDto>(ClientSettingsKey) ?? new ClientSettingsValueDto((string?)null);
+        snapshot.Get<ClientSettingsValueDto>(ClientSettingsKey) ?? new ClientSettingsValueDto(null);
 
     public static ClientSettingsValueDto GetClientSettings(this GlobalAppSettingsUpdater updater) =>
-        updater.Get<ClientSettingsValueDto>(ClientSettingsKey) ?? new ClientSettingsValueDto((string?)null);
+        updater.Get<ClientSettingsValueDto>(ClientSettingsKey) ?? new ClientSettingsValueDto(null);
 
     public static void SetClientSettings(this GlobalAppSettingsUpdater updater, ClientSettingsValueDto clientSettings) =>
         updater.Set(ClientSettingsKey, clientSettings);

@@ -38,15 +38,15 @@ public static class LegacyEntityTextDataHelper
         }
     }
 
-    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other) => GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other) => GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
 
     public static string? GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject? other) => GetTextData(schemaName, entityTypeName, null, null, other);
 
-    private static string? GetTextData(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other)
+    private static string? GetTextData(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other)
     {
         // Returns null when there is nothing to write: no extra values, no related activity and no
         // notes.
-        if ((other == null || !other.Any()) && relactedActivityId == null && activityNotes == null)
+        if ((other == null || !other.Any()) && relatedActivityId == null && activityNotes == null)
             return null;
 
         // Unknown schemas give null here rather than the exception thrown by GetTextDataRootName.
@@ -54,7 +54,7 @@ public static class LegacyEntityTextDataHelper
             return null;
 
         IEnumerable<KeyValuePair<string, object?>> values = other ?? Enumerable.Empty<KeyValuePair<string, object?>>();
-        if (relactedActivityId != null) values = values.Append(new KeyValuePair<string, object?>("RelatedActivityId", relactedActivityId.Value));
+        if (relatedActivityId != null) values = values.Append(new KeyValuePair<string, object?>("RelatedActivityId", relatedActivityId.Value));
         if (activityNotes != null) values = values.Append(new KeyValuePair<string, object?>("Notes", activityNotes));
         // Keys are converted back to Pascal case, the reverse of the camel casing done when
         // reading.

@@ -15,13 +15,13 @@ public class ScreenshotDocumentsResource
     public long Sequence { get; set; }
 
     public static ScreenshotDocumentsResource Create(
-        string? OpenIdConnectUserId,
+        string? openIdConnectUserId,
         string environmentId,
         DateTimeOffset screenshotTime,
         long sequence)
         => new ()
         {
-            OpenIdConnectUserId = OpenIdConnectUserId,
+            OpenIdConnectUserId = openIdConnectUserId,
             EnvironmentId = environmentId,
             ScreenshotTime = screenshotTime,
             Sequence = sequence,

@@ -58,7 +58,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
     /// Only flags the key as stale; the read happens lazily on the next request, under the same
     /// lock.
     /// </summary>
-    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot a)
+    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
     {
         lock (_syncRoot)
         {

@@ -9,17 +9,17 @@ internal static class CryptoKeyInitializer
 {
     internal static void ApplyKey()
     {
-        string s = LocalizedText.ywn(35055);
+        string key = LocalizedText.ywn(35055);
         // Each char is cast straight to a byte, so only the low 8 bits of each character are used.
-        TripleDesCipher.SetKey(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(s, c => (byte)c)));
-        AssemblyLoader.Initialize(System.Convert.FromBase64String(LocalizedText.ywn(35016)));
+        TripleDesCipher.SetKey(key.Select(c => (byte)c).ToArray());
+        AssemblyLoader.Initialize(Convert.FromBase64String(LocalizedText.ywn(35016)));
     }
 
     internal static void ApplyIv()
     {
-        string s = LocalizedText.ywn(34869);
-        TripleDesCipher.SetIv(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(s, c => (byte)c)));
-        AssemblyLoader.InitializeLegacyKeysJsRandomSeed(System.Convert.FromBase64String(LocalizedText.ywn(34878)));
+        string iv = LocalizedText.ywn(34869);
+        TripleDesCipher.SetIv(iv.Select(c => (byte)c).ToArray());
+        AssemblyLoader.InitializeIv(Convert.FromBase64String(LocalizedText.ywn(34878)));
     }
 }
 
